@@ -1,0 +1,8 @@
+#nullable enable
+
+namespace CodeRewriter
+{
+    internal sealed partial class Optimizer : BaseScriptChanger
+    {
+    }
+}

@@ -1,0 +1,6 @@
+#if !CODERWITER_ALONE
+namespace Microsoft.CodeAnalysis
+{
+	internal sealed class EmbeddedAttribute : System.Attribute { }
+}
+#endif
