@@ -207,9 +207,9 @@ namespace CodeRewriter
             var mergedStatements = goal.Body.Statements
                 .AddRange(start.Body.Statements);
 
-            // Preserve close brace trivia
+            // Preserve close brace trivia (comments closing start's body); the line break after
+            // start's brace stays out, or it would leave a blank line before goal's brace.
             var closeBracetrivia = start.Body.CloseBraceToken.LeadingTrivia
-                                    .AddRange(start.Body.CloseBraceToken.TrailingTrivia)
                                     .AddRange(goal.Body.CloseBraceToken.LeadingTrivia);
 
             var newCloseBrace = goal.Body.CloseBraceToken.WithLeadingTrivia(closeBracetrivia);

@@ -176,8 +176,8 @@ namespace CodeRewriter
                     .InlineMemberEverywhereAsync(
                         solution: solution,
                         declDocId: p.DeclDocId,
-                        declMarker: p.DeclAnnotation,
-                        rhsMarker: p.RhsAnnotation,
+                        declAnnotation: p.DeclAnnotation,
+                        rhsAnnotation: p.RhsAnnotation,
                         ct: ct)
                     .ConfigureAwait(false);
             }
@@ -211,9 +211,10 @@ namespace CodeRewriter
             {
                 // Removal runs from the end of the file backward, so a later statement's span is
                 // taken out before an earlier one. Every node still comes from the same root
-                // snapshot.
+                // snapshot. Only leading trivia (comments, indentation) is kept here and below: the
+                // line break after a removed line goes with it, so no blank line is left behind.
                 allWriteStmtNodes.Sort((a, b) => b.SpanStart.CompareTo(a.SpanStart));
-                var rootEdited = root.RemoveNodes(allWriteStmtNodes, SyntaxRemoveOptions.KeepExteriorTrivia);
+                var rootEdited = root.RemoveNodes(allWriteStmtNodes, SyntaxRemoveOptions.KeepLeadingTrivia);
                 solution = solution.WithDocumentSyntaxRoot(doc2.Id, rootEdited);
             }
 
@@ -261,7 +262,7 @@ namespace CodeRewriter
                             // The last declarator removes the whole field. A field with zero
                             // variables would not be valid C#.
                             if (var.Count == 1)
-                                root = root.RemoveNode(fld, SyntaxRemoveOptions.KeepExteriorTrivia);
+                                root = root.RemoveNode(fld, SyntaxRemoveOptions.KeepLeadingTrivia);
                             else
                             {
                                 var newFld = fld.WithDeclaration(
@@ -273,14 +274,14 @@ namespace CodeRewriter
                         {
                             // This covers declarators that are not part of a field, such as locals
                             // or event fields. Only the declarator is removed there.
-                            root = root.RemoveNode(declarator, SyntaxRemoveOptions.KeepExteriorTrivia);
+                            root = root.RemoveNode(declarator, SyntaxRemoveOptions.KeepLeadingTrivia);
                         }
                     }
                     else if (raw is PropertyDeclarationSyntax prop)
                     {
                         // Every read site has already been inlined.
                         // Remove the remaining property declaration entirely.
-                        root = root.RemoveNode(prop, SyntaxRemoveOptions.KeepExteriorTrivia);
+                        root = root.RemoveNode(prop, SyntaxRemoveOptions.KeepLeadingTrivia);
                     }
                 }
 

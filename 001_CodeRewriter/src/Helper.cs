@@ -125,9 +125,10 @@ namespace CodeRewriter
                 if (existingUsing == null)
                 {
                     // The new directive is normalized on its own to four-space indent and CRLF,
-                    // matching what the rest of the rewriter emits.
+                    // matching what the rest of the rewriter emits, and ends its own line, so a
+                    // blank line between the usings and the code is kept.
                     var usingToAdd = SyntaxFactory.UsingDirective(SyntaxFactory.ParseName($"{usingHarmonizer}"))
-                    .NormalizeWhitespace(indentation: "    ", eol: "\r\n");
+                    .NormalizeWhitespace(indentation: "    ", eol: "\r\n").WithTrailingTrivia(SyntaxFactory.ElasticCarriageReturnLineFeed);
                     root = root.AddUsings(usingToAdd);
                 }
             }
@@ -469,7 +470,7 @@ namespace CodeRewriter
             return false;
         }
 
-        private static bool IsUnityAssemblyType(ITypeSymbol typeSymbol)
+        internal static bool IsUnityAssemblyType(ITypeSymbol typeSymbol)
         {
             if (typeSymbol == null)
             {

@@ -48,15 +48,9 @@ namespace CodeRewriter
                 .Where(p => !string.IsNullOrEmpty(p))
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
-            var currentSolution = solution
-                .WithDocumentSyntaxRoot(
-                    declDocId, 
-                    declCtx.Document.GetSyntaxRootAsync(ct).Result
-                        .RemoveNode(declCtx.DeclarationNode, SyntaxRemoveOptions.KeepNoTrivia))
-                .WithDocumentSyntaxRoot(
-                    declDocId,
-                    declCtx.Document.GetSyntaxRootAsync(ct).Result
-                        .RemoveNode(declCtx.RhsSourceNode, SyntaxRemoveOptions.KeepNoTrivia));
+            // The declaration and its writes stay until every read is inlined: the reference spans
+            // belong to this tree, and FieldAnalyzer removes both afterwards by their annotations.
+            var currentSolution = solution;
 
             foreach (var path in changedPaths)
             {
@@ -85,7 +79,7 @@ namespace CodeRewriter
 
                 foreach (var span in locationsInFile)
                 {
-                    var node = root.FindNode(span);
+                    var node = root.FindNode(span, getInnermostNodeForTie: true);
                     if (node == null)
                         continue;
 

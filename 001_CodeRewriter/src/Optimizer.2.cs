@@ -11,7 +11,6 @@ namespace CodeRewriter
 {
     internal sealed partial class Optimizer : BaseScriptChanger
     {
-        private List<MethodDeclarationSyntax> parallelFunctions;
 
         private async Task ChangeClassAsync(CancellationToken ct = default)
         {

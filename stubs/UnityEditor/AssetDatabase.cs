@@ -103,10 +103,15 @@ namespace UnityEditor
             return asset as T;
         }
 
+        public static Object LoadAssetAtPath(string path, Type type) => LoadAssetAtPath<Object>(path) is Object asset && type.IsInstanceOfType(asset) ? asset : null;
+
         public static string GetAssetPath(Object asset)
         {
             lock (s_paths)
-                return asset != null && s_paths.TryGetValue(asset, out string path) ? path : "";
+                if (asset != null && s_paths.TryGetValue(asset, out string path))
+                    return path;
+            // Resources.Load hands out its text assets without the database: the file of that name in a Resources folder.
+            return asset is TextAsset ? AllAssetPaths().FirstOrDefault(p => p.Contains("/Resources/") && Path.GetFileNameWithoutExtension(p) == asset.name) ?? "" : "";
         }
 
         public static void ImportAsset(string path, ImportAssetOptions options = ImportAssetOptions.Default) { }

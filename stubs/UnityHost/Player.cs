@@ -58,7 +58,7 @@ namespace UnityHost
         }
 
         /// <summary>Compiles Assets/**/*.cs outside Editor folders, as Unity's Assembly-CSharp.</summary>
-        static Assembly Compile(string projectDir)
+        internal static Assembly Compile(string projectDir)
         {
             string assets = Path.Combine(projectDir, "Assets");
             var trees = Directory.EnumerateFiles(assets, "*.cs", SearchOption.AllDirectories)

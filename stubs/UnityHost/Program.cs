@@ -1,6 +1,7 @@
 // Stand-in for the Unity host program. It opens a project folder (<project>/Assets/...) the way
 // Unity does and runs what a user starts there:
 //   UnityHost <projectDir> play [frames]   plays the project's scripts in the player
+//   UnityHost <projectDir> menu|click|dblclick|search "<text>" ...   runs editor commands in a row (EditorCommands)
 using System;
 using System.IO;
 
@@ -21,6 +22,11 @@ namespace UnityHost
             {
                 case "play":
                     return Player.Play(projectDir, args.Length > 2 ? int.Parse(args[2]) : 10) ? 0 : 1;
+                case "menu":
+                case "click":
+                case "dblclick":
+                case "search":
+                    return EditorCommands.Run(projectDir, args[1..]) ? 0 : 1;
                 default:
                     Console.Error.WriteLine($"unknown command '{args[1]}'");
                     return 2;

@@ -1,6 +1,3 @@
-using System;
-using System.IO;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using ThreadHarmonizerCore;
 using Xunit;
@@ -9,52 +6,24 @@ namespace ThreadHarmonizer.Tests
 {
     public class EngineTests
     {
-        static string SampleProject([CallerFilePath] string here = "") =>
-            Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here), "..", "..", "examples", "SampleProject"));
-
-        static void CopyFolder(string from, string to)
-        {
-            foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
-            {
-                string target = Path.Combine(to, Path.GetRelativePath(from, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                File.Copy(file, target);
-            }
-        }
-
         [Fact]
         public void PlayModeRunsTheMultithreadedBehaviourOnWorkers()
         {
-            string project = Path.Combine(Path.GetTempPath(), "th-play-" + Guid.NewGuid().ToString("N"));
-            CopyFolder(SampleProject(), project);
-            var log = new StringWriter();
-            TextWriter console = Console.Out;
-            Console.SetOut(log);
-            try
-            {
-                Assert.True(UnityHost.Player.Play(project, 12));
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-
-            string output = log.ToString();
+            string output = OptimizeTests.Play(OptimizeTests.NewProject(), 12);
             // Each frame a worker reads the position through GetFromMainThread and the write made
             // through EnqueueOnMainThread lands before the next frame reads it.
-            Assert.Contains("Orbiter: 12 runs on worker threads, moved 13.42 to (12.00, 6.00, 0.00)", output);
+            Assert.Contains("Orbiter: 12 runs on worker threads", output);
+            Assert.Contains("Orbiter: moved 13.42 to (12.00, 6.00, 0.00)", output);
             Assert.Contains("Mover: 12 steps, ended at (0.48, 0.00, 0.24)", output);
-            Assert.DoesNotContain("[Error]", output);
         }
 
-        static int RunFrames(int frames)
+        static void RunFrames(int frames)
         {
             for (int i = 0; i < frames; i++)
             {
                 AdvancedThreadPool.StartFrame();
                 AdvancedThreadPool.FinishFrame();
             }
-            return frames;
         }
 
         [Fact]

@@ -490,16 +490,19 @@ namespace ThreadHarmonizerEditor
             (bool success, List<string> filesChanged) = await CodeRewriterManager.ChangeWholeUnityProjectAsync(filesPassedIn, optimize);
             if (success)
             {
+                HashSet<ScriptEntry> changedEntries = new HashSet<ScriptEntry>();
                 foreach (string path in filesChanged)
                 {
                     if (scriptEntriesByPath.TryGetValue(NormalizePath(path), out ScriptEntry changedEntry))
                     {
-                        // Removing the entries of changed files leaves only unchanged ones. For
-                        // example, with 5 files passed in and 2 reported changed, 3 entries
-                        // remain.
-                        newChanges.Scripts.Remove(changedEntry);
+                        changedEntries.Add(changedEntry);
                     }
                 }
+
+                // Only the entries of changed files are kept, so Restore writes back exactly what
+                // the rewrite replaced. For example, with 5 files passed in and 2 reported
+                // changed, 2 entries remain.
+                newChanges.Scripts.RemoveAll(entry => !changedEntries.Contains(entry));
 
                 // The new set replaces the previous backup even when it is empty, and an empty set
                 // leaves Restore disabled.

@@ -62,6 +62,13 @@ namespace ThreadHarmonizerEditor
 		internal ProjectDataWrapper(ProjectScriptItem classItem, ProjectDataWrapper parent, System.Collections.Generic.HashSet<APIItem> changeLog)
 			: this(classItem, parent, false, false, changeLog) { }
 
+		/// <summary>
+		/// Folder row: a header over an item of its own. It starts expanded, because BuildFlatList
+		/// stops at the first collapsed folder.
+		/// </summary>
+		internal ProjectDataWrapper(bool enabled, string name, ProjectDataWrapper parent, System.Collections.Generic.HashSet<APIItem> changeLog)
+			: this(new ProjectScriptItem { name = name, enabled = enabled }, parent, true, true, changeLog) { }
+
 		void SetEnabled(bool value)
 		{
 			if (IsHeader) SetSubtreeEnabled(value);

@@ -39,6 +39,7 @@ public class Orbiter : MonoBehaviourMultithreaded
 
     void OnApplicationQuit()
     {
-        Debug.Log($"Orbiter: {workerRuns} runs on worker threads, moved {distance:F2} to {transform.position}");
+        Debug.Log($"Orbiter: {workerRuns} runs on worker threads");
+        Debug.Log($"Orbiter: moved {distance:F2} to {transform.position}");
     }
 }

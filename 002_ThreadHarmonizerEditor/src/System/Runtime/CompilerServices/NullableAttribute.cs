@@ -6,6 +6,8 @@ namespace System.Runtime.CompilerServices
 	[AttributeUsage(Class | Event | Property | Field | Parameter | ReturnValue | GenericParameter, AllowMultiple = false, Inherited = false)]
 	internal sealed partial class NullableAttribute : Attribute
 	{
+		public readonly byte[] NullableFlags;
+
 		/// <summary>
 		/// Single-byte form stands for one flag applied to the whole type.
 		/// </summary>

@@ -6,6 +6,8 @@ namespace System.Runtime.CompilerServices
 	[AttributeUsage(Class | Struct | Method | Interface | AttributeTargets.Delegate, AllowMultiple = false, Inherited = false)]
 	internal sealed partial class NullableContextAttribute : Attribute
 	{
+		public readonly byte Flag;
+
 		/// <summary>
 		/// Sets the default nullability flag for the members inside the annotated scope.
 		/// </summary>
