@@ -1606,40 +1606,9 @@ namespace CodeRewriter
         /// </summary>
         private void MergeGetFromMainThreadStatementsSeparatedByGeneratedTemps()
         {
-            RewriteStatementLists(statements =>
-            {
-                var changed = false;
-                for (var i = 0; i < statements.Count; i++)
-                {
-                    if (!IsGeneratedMainThreadCall(statements[i], Helper.getFromMain, out var firstBlock))
-                    {
-                        continue;
-                    }
-
-                    var j = i + 1;
-                    while (j < statements.Count && IsGeneratedTempDeclaration(statements[j], out _))
-                    {
-                        j++;
-                    }
-
-                    if (j == i + 1 || j >= statements.Count || !IsGeneratedMainThreadCall(statements[j], Helper.getFromMain, out var secondBlock) ||
-                        !CanShareBlock(firstBlock!, secondBlock!))
-                    {
-                        continue;
-                    }
-
-                    // A temp declaration only sets a default, so it can move ahead of the first
-                    // main-thread call.
-                    var temps = statements.GetRange(i + 1, j - i - 1);
-                    var merged = MergeMainThreadBlocks(statements[i], firstBlock!, secondBlock!).WithTriviaFrom(statements[i]);
-                    statements.RemoveRange(i, j - i + 1);
-                    statements.InsertRange(i, temps.Append(merged));
-                    i += temps.Count - 1;
-                    changed = true;
-                }
-
-                return changed;
-            });
+            // A temp declaration only sets a default, so it can move ahead of the first
+            // main-thread call; neighbours with nothing between are left to the adjacent merge.
+            MergeAcross(Helper.getFromMain, statement => IsGeneratedTempDeclaration(statement, out _), requireBetween: true);
         }
 
         /// <summary>
@@ -1708,6 +1677,15 @@ namespace CodeRewriter
         /// </summary>
         private void MergeAdjacent(string name)
         {
+            MergeAcross(name, statement => name == Helper.enqueue && IsGeneratedCapture(statement, out _), requireBetween: false);
+        }
+
+        /// <summary>
+        /// Merges two generated calls of one kind that only statements which may move ahead of
+        /// the first stand between; those statements end up before the merged call.
+        /// </summary>
+        private void MergeAcross(string name, Func<StatementSyntax, bool> movesAhead, bool requireBetween)
+        {
             RewriteStatementLists(statements =>
             {
                 var changed = false;
@@ -1719,21 +1697,22 @@ namespace CodeRewriter
                     }
 
                     var j = i + 1;
-                    while (name == Helper.enqueue && j < statements.Count && IsGeneratedCapture(statements[j], out _))
+                    while (j < statements.Count && movesAhead(statements[j]))
                     {
                         j++;
                     }
 
-                    if (j >= statements.Count || !IsGeneratedMainThreadCall(statements[j], name, out var secondBlock) || !CanShareBlock(firstBlock!, secondBlock!))
+                    if ((requireBetween && j == i + 1) || j >= statements.Count || !IsGeneratedMainThreadCall(statements[j], name, out var secondBlock) ||
+                        !CanShareBlock(firstBlock!, secondBlock!))
                     {
                         continue;
                     }
 
-                    var captures = statements.GetRange(i + 1, j - i - 1);
+                    var between = statements.GetRange(i + 1, j - i - 1);
                     var merged = MergeMainThreadBlocks(statements[i], firstBlock!, secondBlock!).WithTriviaFrom(statements[i]);
                     statements.RemoveRange(i, j - i + 1);
-                    statements.InsertRange(i, captures.Append(merged));
-                    i += captures.Count - 1;
+                    statements.InsertRange(i, between.Append(merged));
+                    i += between.Count - 1;
                     changed = true;
                 }
 
