@@ -65,8 +65,8 @@ namespace CodeRewriter
                 // A registered method with an empty body (the template's) is removed below, so it
                 // gets no call. The AddFunction statement lends its layout, since Start's
                 // statements sit at the same depth as Update's.
-                else if (method?.Body?.Statements.Count != 0 && addCall.Parent is ExpressionStatementSyntax statement)
-                    update = update.AddBodyStatements(Unwrap(statement, function).ToArray());
+                else if (method?.Body?.Statements.Count != 0 && addCall.Parent is ExpressionStatementSyntax or ArrowExpressionClauseSyntax)
+                    update = update.AddBodyStatements(Unwrap(addCall.Parent as ExpressionStatementSyntax ?? SyntaxFactory.ExpressionStatement(addCall), function).ToArray());
 
                 ReplaceMethodInClass(update);
             }
@@ -103,12 +103,50 @@ namespace CodeRewriter
             public override SyntaxNode VisitBlock(BlockSyntax node)
             {
                 var block = (BlockSyntax)base.VisitBlock(node);
-                return block.WithStatements(SyntaxFactory.List(block.Statements.SelectMany(statement =>
-                    statement is ExpressionStatementSyntax { Expression: InvocationExpressionSyntax { Expression: IdentifierNameSyntax name } call } expressionStatement
-                    && Helper.AllHarmonizerFunctions.TryGetValue(name.Identifier.ValueText, out int argumentCount)
-                    && call.ArgumentList.Arguments.Count == argumentCount
-                        ? unwrapped.Contains(name.Identifier.ValueText) ? Unwrap(expressionStatement, call.ArgumentList.Arguments[0].Expression) : Enumerable.Empty<StatementSyntax>()
-                        : new[] { statement })));
+                return block.WithStatements(SyntaxFactory.List(block.Statements.SelectMany(Replace)));
+            }
+
+            public override SyntaxNode VisitSwitchSection(SwitchSectionSyntax node)
+            {
+                var section = (SwitchSectionSyntax)base.VisitSwitchSection(node);
+                return section.WithStatements(SyntaxFactory.List(section.Statements.SelectMany(Replace)));
+            }
+
+            /// <summary>
+            /// An embedded call (the body of an if without braces) becomes a block of what
+            /// replaces it, an empty one where the call goes.
+            /// </summary>
+            public override SyntaxNode VisitExpressionStatement(ExpressionStatementSyntax node)
+            {
+                var statement = (StatementSyntax)base.VisitExpressionStatement(node);
+                return node.Parent is BlockSyntax || node.Parent is SwitchSectionSyntax || !IsHarmonizerCall(node.Expression, out _)
+                    ? statement
+                    : SyntaxFactory.Block(Replace(statement)).WithTriviaFrom(node);
+            }
+
+            /// <summary>
+            /// A method whose expression body is a call that goes gets the body `null`, so
+            /// <see cref="Helper.RemoveEmptyMethods"/> drops it.
+            /// </summary>
+            public override SyntaxNode VisitArrowExpressionClause(ArrowExpressionClauseSyntax node)
+            {
+                return node.Parent is MethodDeclarationSyntax && IsHarmonizerCall(node.Expression, out string name) && !unwrapped.Contains(name)
+                    ? node.WithExpression(SyntaxFactory.LiteralExpression(SyntaxKind.NullLiteralExpression).WithTriviaFrom(node.Expression))
+                    : base.VisitArrowExpressionClause(node);
+            }
+
+            private static IEnumerable<StatementSyntax> Replace(StatementSyntax statement)
+            {
+                return statement is ExpressionStatementSyntax { Expression: InvocationExpressionSyntax call } expressionStatement && IsHarmonizerCall(call, out string name)
+                    ? unwrapped.Contains(name) ? Unwrap(expressionStatement, call.ArgumentList.Arguments[0].Expression) : Enumerable.Empty<StatementSyntax>()
+                    : new[] { statement };
+            }
+
+            private static bool IsHarmonizerCall(ExpressionSyntax expression, out string name)
+            {
+                name = expression is InvocationExpressionSyntax { Expression: IdentifierNameSyntax id } ? id.Identifier.ValueText : "";
+                return Helper.AllHarmonizerFunctions.TryGetValue(name, out int argumentCount)
+                    && ((InvocationExpressionSyntax)expression).ArgumentList.Arguments.Count == argumentCount;
             }
         }
     }

@@ -1228,6 +1228,8 @@ namespace CodeRewriter
             }
             else if (statement.Parent is BlockSyntax || statement.Parent is SwitchSectionSyntax)
             {
+                // The last one ends the line as the statement did, so the next keeps its own line.
+                replacement[^1] = replacement[^1].WithTrailingTrivia(statement.GetTrailingTrivia());
                 classDeclaration = classDeclaration.ReplaceNode(statement, replacement);
             }
             else
@@ -1497,7 +1499,7 @@ namespace CodeRewriter
                     var aliasName = alias.Declaration.Variables[0].Identifier.ValueText;
                     var type = alias.Declaration.Type.IsVar ? ((LocalDeclarationStatementSyntax)statements[i]).Declaration.Type : alias.Declaration.Type;
                     statements[i] = Generated(SyntaxFactory.ParseStatement($"{type.WithoutTrivia()} {aliasName} = default;")).WithTriviaFrom(alias);
-                    statements[i + 1] = RenameIdentifier(statements[i + 1], temp, aliasName);
+                    statements[i + 1] = RenameIdentifier(statements[i + 1], temp, aliasName).WithTrailingTrivia(alias.GetTrailingTrivia());
                     statements.RemoveAt(i + 2);
                     changed = true;
                 }

@@ -94,8 +94,8 @@ namespace UnityHost
             bool ran = false;
             Invoke(EditorApplication.update);
 
-            EditorApplication.CallbackFunction delayed = EditorApplication.delayCall;
-            EditorApplication.delayCall = null;
+            // Taken in one step: a worker may add to the list while the main thread clears it.
+            EditorApplication.CallbackFunction delayed = Interlocked.Exchange(ref EditorApplication.delayCall, null);
             if (delayed != null)
             {
                 ran = true;

@@ -134,6 +134,60 @@ public class Rules : MonoBehaviour
 }
 ";
 
+        /// <summary>Harmonizer calls that are expression bodies, embedded statements or in a switch section.</summary>
+        const string Embedded = @"using ThreadHarmonizerEngine;
+using UnityEngine;
+
+public class Pulse : MonoBehaviourMultithreaded
+{
+    int beats, frame;
+
+    void Start() => AddFunction(Beat);
+    void OnEnable() => EnableMultithreading();
+    void OnDisable() => DisableMultithreading();
+
+    void Update()
+    {
+        frame++;
+        if (frame == 15)
+            RemoveFunction(Beat);
+        else if (frame == 20) ResetMultithreading();
+        switch (frame)
+        {
+            case 5:
+                EnqueueOnMainThread(() => Debug.Log(beats));
+                break;
+        }
+    }
+
+    void Beat() { beats++; }
+}
+";
+
+        const string EmbeddedNormal = @"using UnityEngine;
+
+public class Pulse : MonoBehaviour
+{
+    int beats, frame;
+
+    void Update()
+    {
+        frame++;
+        if (frame == 15) { }
+        else if (frame == 20) { }
+        switch (frame)
+        {
+            case 5:
+                Debug.Log(beats);
+                break;
+        }
+        Beat();
+    }
+
+    void Beat() { beats++; }
+}
+";
+
         /// <summary>
         /// ParallelUpdate's statements end Update, other added functions are called after them,
         /// handed-over functions run in place, the other harmonizer calls, the th_ cache and the
@@ -145,6 +199,7 @@ public class Rules : MonoBehaviour
             string project = NewProject();
             string scripts = Path.Combine(project, "Assets", "Scripts");
             File.WriteAllText(Path.Combine(scripts, "Rules.cs"), Multithreaded);
+            File.WriteAllText(Path.Combine(scripts, "Pulse.cs"), Embedded);
             File.WriteAllText(Path.Combine(scripts, "Plain.cs"), "public class Plain { public int Twice(int x) => x * 2; }\n");
             // A plain MonoBehaviour with an empty method and a constant-like field, both of which
             // the Normalize passes would otherwise take away.
@@ -152,10 +207,11 @@ public class Rules : MonoBehaviour
             File.WriteAllText(Path.Combine(scripts, "Still.cs"), still);
 
             string[] output = Host(project,
-                "menu", "Assets/Normalize Script", "Assets/Scripts/Rules.cs", "Assets/Scripts/Still.cs",
+                "menu", "Assets/Normalize Script", "Assets/Scripts/Rules.cs", "Assets/Scripts/Still.cs", "Assets/Scripts/Pulse.cs",
                 "menu", "Assets/Normalize Script", "Assets/Scripts/Plain.cs");
 
             Assert.Equal(Squash(Normal), Squash(Script(project, "Rules")));
+            Assert.Equal(Squash(EmbeddedNormal), Squash(Script(project, "Pulse")));
             Assert.Contains("Still.cs reversed to normal script!", output[1]);
             Assert.Equal(still, Script(project, "Still"));
             Assert.Contains("Plain.cs does NOT inherit from MonoBehaviour!", output[2]);

@@ -175,10 +175,13 @@ public class Follower : MonoBehaviour
     void Update()
     {
         Vector3 next = Vector3.SmoothDamp(at, new Vector3(3f, 0f, 0f), ref velocity, 0.3f);
+        float gap = Mathf.Clamp(3f - next.x, 0f, 3f);
         at = next;
         probe.Count(this);
         if (Beacon.instance != null)
             Beacon.instance.Ping();
+        transform.position = at;
+        at.y = gap;
     }
 
     void OnApplicationQuit()
@@ -224,6 +227,8 @@ public class Beacon : MonoBehaviourMultithreaded
             Assert.Contains("Vector3.SmoothDamp(at, new Vector3(3f, 0f, 0f), ref velocity, 0.3f, deltaTime: th_Time_deltaTime)", parallel.ToString());
             Assert.True(OnlyOnMainThread(parallel.DescendantNodes().OfType<IdentifierNameSyntax>().Single(n => n.Identifier.Text == "Count")));
             Assert.False(OnlyOnMainThread(parallel.DescendantNodes().OfType<IdentifierNameSyntax>().Single(n => n.Identifier.Text == "Ping")));
+            // A statement that became several (a split declaration, a capture) leaves the next on a line of its own.
+            Assert.DoesNotMatch(@"\}\);[ \t]*\S", parallel.ToFullString());
             var ping = Method(File.ReadAllText(ScriptPath(project, "Beacon")), "Ping");
             Assert.All(ping.DescendantNodes().OfType<IdentifierNameSyntax>().Where(n => n.Identifier.Text == "transform"), n => Assert.True(OnlyOnMainThread(n)));
             Assert.Equal(expected, Play(project));
