@@ -23,9 +23,10 @@ namespace CodeRewriter
     public static class CodeRewriterManager
     {
         /// <summary>
-        /// Returns false, writing nothing, when one of the paths holds no class deriving from a
-        /// base in <see cref="Helper.baseClassesToCheck"/>; otherwise true and the full paths of
-        /// the files written, which can include other scripts that cross-class rewrites touched.
+        /// Returns false and that path, writing nothing, when one of the paths holds no class
+        /// deriving from a base in <see cref="Helper.baseClassesToCheck"/>; otherwise true and the
+        /// full paths of the files written, which can include other scripts that cross-class
+        /// rewrites touched.
         /// </summary>
         public static async Task<(bool, List<string>)> ChangeWholeUnityProjectAsync(List<string> paths, bool turnMultithreaded)
         {
@@ -55,7 +56,7 @@ namespace CodeRewriter
                 var document = solution.Projects.Single().Documents.FirstOrDefault(d => string.Equals(NormalizePath(d.FilePath), fullPath, StringComparison.OrdinalIgnoreCase));
                 if (document == null)
                 {
-                    return (false, new List<string>());
+                    return (false, new List<string> { path });
                 }
 
                 var root = (CompilationUnitSyntax)await document.GetSyntaxRootAsync().ConfigureAwait(false);
@@ -68,7 +69,7 @@ namespace CodeRewriter
 
                 if (classKeys.Count == 0)
                 {
-                    return (false, new List<string>());
+                    return (false, new List<string> { path });
                 }
 
                 foreach (string classKey in classKeys)

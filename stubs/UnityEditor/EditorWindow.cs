@@ -125,5 +125,5 @@ namespace UnityEditor.ProjectWindowCallback
 
 namespace UnityEditor.UIElements
 {
-    public class ToolbarSearchField : BaseField<string> { }
+    public class ToolbarSearchField : BaseField<string> { public string placeholderText { get; set; } }
 }

@@ -58,10 +58,13 @@ namespace ThreadHarmonizer.Tests
         {
             string project = OptimizeTests.NewProject();
 
-            Host(project, "menu", "Assets/Create/C# Script (Multithreaded)", "Assets/Scripts");
+            // With a script selected, the new one goes into the script's folder.
+            Host(project, "menu", "Assets/Create/C# Script (Multithreaded)", "Assets/Scripts",
+                "menu", "Assets/Create/C# Script (Multithreaded)", "Assets/Scripts/Mover.cs");
 
             string script = Script(project, "NewScript");
             Assert.Contains("public class NewScript : MonoBehaviourMultithreaded", script);
+            Assert.Contains("public class NewScript1 : MonoBehaviourMultithreaded", Script(project, "NewScript 1"));
             Assert.Contains("AddFunction(", script);
             string played = string.Join("\n", Host(project, "play", "2"));
             Assert.DoesNotContain("[Compile]", played);
@@ -72,11 +75,18 @@ namespace ThreadHarmonizer.Tests
         public void ProjectOptimizerSearchesAndSavesTheChoiceThatTheNextStartShows()
         {
             string project = OptimizeTests.NewProject();
+            // A top-level folder named like a nested one that comes first gets a row of its own.
+            foreach (var (folder, name) in new[] { ("Scripts/Tools", "Seeker"), ("Tools", "Patrol") })
+            {
+                Directory.CreateDirectory(Path.Combine(project, "Assets", folder));
+                File.WriteAllText(Path.Combine(project, "Assets", folder, name + ".cs"), $"using UnityEngine;\npublic class {name} : MonoBehaviour {{ }}\n");
+            }
 
             string[] output = Host(project, "menu", "ThreadHarmonizer/Project Optimizer", "search", "orb", "search", "",
                 "click", "Clear All", "click", "Tracker", "click", "Save");
 
             Assert.Contains("[x] Mover", output[1]);
+            Assert.Matches(@"\n {9}▼ \[x\] Tools\n {13}\[x\] Patrol\n", output[1]);
             Assert.Contains("[x] Orbiter", output[2]);
             Assert.DoesNotContain("Mover", output[2]);
             Assert.Contains("[x] Tracker", output[5]);
@@ -120,7 +130,7 @@ namespace ThreadHarmonizer.Tests
 
             string[] output = Host(project, "menu", "ThreadHarmonizer/UnityAPI", "search", "position", "click", "Transform",
                 "click", "position", "click", "Save", "click", "get_position", "click", "Reload",
-                "menu", "Assets/Optimize Script", "Assets/Scripts/Mover.cs");
+                "menu", "Assets/Optimize Script", "Assets/Scripts/Mover.cs", "search", "get_pos", "click", "get_position");
 
             Assert.Contains("▶ [x] GameObject", output[1]);
             Assert.Contains("▶ [x] Transform", output[1]);
@@ -136,6 +146,8 @@ namespace ThreadHarmonizer.Tests
             // longer main-thread only, nothing of it has to wait for the main thread.
             Assert.Contains("Mover.cs optimized to Multithreaded script!", output[8]);
             Assert.DoesNotContain("GetFromMainThread", Script(project, "Mover"));
+            // The only match switched off, the class stays on for set_position, which is still on.
+            Assert.Contains("▼ [x] Transform", output[10]);
         }
 
         /// <summary>
@@ -198,6 +210,10 @@ namespace ThreadHarmonizer.Tests
             scripts.Foldout = false;
             Assert.False(ai.Visible || enemy.Visible);
             scripts.Foldout = true;
+            scripts.ApplyFilter("");
+            Assert.True(mover.Visible && enemy.Visible);
+            // Rows that no match hid come back once the filter is cleared.
+            Assert.False(scripts.ApplyFilter("zzz"));
             scripts.ApplyFilter("");
             Assert.True(mover.Visible && enemy.Visible);
         }

@@ -116,7 +116,7 @@ namespace ThreadHarmonizer.Tests
             var (ok, changed) = Change(project, true, "Mover", "Plain");
 
             Assert.False(ok);
-            Assert.Empty(changed);
+            Assert.Equal(new[] { "Assets/Scripts/Plain.cs" }, changed);
             Assert.Equal(plain, File.ReadAllText(ScriptPath(project, "Plain")));
             Assert.Equal(mover, File.ReadAllText(ScriptPath(project, "Mover")));
         }

@@ -158,7 +158,7 @@ namespace ThreadHarmonizerEditor
             var search = new ToolbarSearchField
             {
                 name = "search-field",
-                value = emptySearchValue,
+                placeholderText = emptySearchValue,
                 tooltip = "Filter entries"
             };
             search.RegisterValueChangedCallback(evt =>

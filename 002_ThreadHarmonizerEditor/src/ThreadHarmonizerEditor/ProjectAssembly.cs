@@ -172,11 +172,10 @@ namespace ThreadHarmonizerEditor
 
             foreach (var classItem in DataIO.plainProjectData)
             {
-                // A path with no directory part ends the whole build at this point rather than
-                // skipping only that entry.
+                // A path with no directory part is skipped; the build goes on with the next entry.
                 var dir = Path.GetDirectoryName(classItem.FilePath);
                 if (string.IsNullOrEmpty(dir))
-                    return;
+                    continue;
 
                 var parts = dir.Split(
                         new[] {
@@ -196,9 +195,10 @@ namespace ThreadHarmonizerEditor
                         : wrappedGroups;
 
                     // Folders are matched by name among the parent's children, so two scripts in
-                    // the same directory share one folder row.
+                    // the same directory share one folder row. The flat list also holds nested
+                    // folders, so the parent is compared too.
                     var existing = children.FirstOrDefault(
-                        n => n.IsHeader && n.ClassItem.name == parts[i]
+                        n => n.IsHeader && n.ClassItem.name == parts[i] && n.Parent == parent
                     );
 
                     if (existing == null)
@@ -214,9 +214,8 @@ namespace ThreadHarmonizerEditor
                     parent.ClassItem.enabled |= classItem.enabled;
                 }
 
-                // Reaching a collapsed folder ends the whole build, and later scripts are not
-                // added.
-                if (parent != null && !parent.Foldout) return;
+                // A script under a collapsed folder is not added; later scripts still are.
+                if (parent != null && !parent.Foldout) continue;
 
                 wrappedGroups.Add(new ProjectDataWrapper(classItem, parent, changeLog));
             }

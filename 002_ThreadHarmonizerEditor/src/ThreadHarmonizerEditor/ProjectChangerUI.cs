@@ -316,8 +316,8 @@ namespace ThreadHarmonizerEditor
 
         private void OnOptimize()
         {
-            // Fire-and-forget: the returned Task is discarded, so an exception thrown past
-            // RunProjectChangeAsync is not observed here.
+            // Fire-and-forget: the returned Task is discarded; RunProjectChangeAsync reports a
+            // rewrite that throws as a failed run itself.
             _ = RunProjectChangeAsync(
                 optimize: true,
                 dialogTitle: "Optimize Project",
@@ -367,7 +367,18 @@ namespace ThreadHarmonizerEditor
             // Short delays before and after the rewrite give the notification and the disabled
             // buttons a chance to render; they are counted in the measured duration.
             await Task.Delay(50);
-            bool success = await ChangeProject(optimize);
+            bool success;
+            try
+            {
+                success = await ChangeProject(optimize);
+            }
+            catch (Exception ex)
+            {
+                // A file that cannot be read or a rewrite that throws ends as a failed run, so the
+                // buttons are enabled again below.
+                Debug.LogError(ex.Message);
+                success = false;
+            }
             await Task.Delay(50);
 
             stopwatch.Stop();

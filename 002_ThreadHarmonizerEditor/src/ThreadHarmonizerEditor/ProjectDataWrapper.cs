@@ -23,6 +23,7 @@ namespace ThreadHarmonizerEditor
 		internal bool IsHeader { get; }
 		internal bool Visible { get; private set; }
 		internal ProjectScriptItem ClassItem { get; }
+		internal ProjectDataWrapper Parent => parent;
 		internal System.Collections.Generic.IReadOnlyList<ProjectDataWrapper> ChildItems => childItems;
 
 		internal bool Foldout
@@ -64,7 +65,7 @@ namespace ThreadHarmonizerEditor
 
 		/// <summary>
 		/// Folder row: a header over an item of its own. It starts expanded, because BuildFlatList
-		/// stops at the first collapsed folder.
+		/// leaves out the scripts under a collapsed folder.
 		/// </summary>
 		internal ProjectDataWrapper(bool enabled, string name, ProjectDataWrapper parent, System.Collections.Generic.HashSet<APIItem> changeLog)
 			: this(new ProjectScriptItem { name = name, enabled = enabled }, parent, true, true, changeLog) { }
@@ -134,7 +135,7 @@ namespace ThreadHarmonizerEditor
 				matchesFilter = true;
 				// Children are cleared first so every descendant gets its filter flag reset.
 				foreach (var child in childItems) child.ApplyFilter(filter);
-				RefreshOwnVisibility();
+				RefreshVisibilityRecursive();
 				return true;
 			}
 
@@ -146,7 +147,7 @@ namespace ThreadHarmonizerEditor
 
 			// Ancestors of a match stay in the filtered set so the match has a path to the root.
 			matchesFilter = selfMatches || childMatches;
-			RefreshOwnVisibility();
+			RefreshVisibilityRecursive();
 			return matchesFilter;
 		}
 

@@ -17,12 +17,16 @@ namespace ThreadHarmonizerEditor
         [MenuItem("Assets/Create/C# Script (Multithreaded)", false, 80)]
         internal static void CreateScriptAsset()
         {
+            // With a file selected, the new script goes into that file's folder.
+            string folder = AssetDatabase.GetAssetPath(Selection.activeObject);
+            if (File.Exists(folder)) folder = Path.GetDirectoryName(folder).Replace('\\', '/');
+
             // Starts inline renaming; the file is only written when DoCreateNewScript.Action runs
             // after the name is confirmed.
             ProjectWindowUtil.StartNameEditingIfProjectWindowExists(
                 new TextAsset().GetInstanceID(),
                 ScriptableObject.CreateInstance<DoCreateNewScript>(),
-                AssetDatabase.GenerateUniqueAssetPath(AssetDatabase.GetAssetPath(Selection.activeObject) + fileName),
+                AssetDatabase.GenerateUniqueAssetPath(folder + fileName),
                 EditorGUIUtility.IconContent("cs Script Icon").image as Texture2D,
                 null);
         }

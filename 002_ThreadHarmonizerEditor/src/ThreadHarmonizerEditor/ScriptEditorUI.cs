@@ -36,9 +36,8 @@ namespace ThreadHarmonizerEditor
 				return;
 			}
 
-			// ConfigureAwait(false) lets the continuation run off the main thread, so Unity
-			// logging is deferred to delayCall below.
-			string[] messages = await TurnIntoAnotherScriptAsync(paths, turnMultithreaded).ConfigureAwait(false);
+			// The continuation comes back to the main thread, where delayCall may be changed.
+			string[] messages = await TurnIntoAnotherScriptAsync(paths, turnMultithreaded);
 
 			// delayCall runs the lambda on the main thread during the next editor update, where
 			// Debug calls are allowed.
@@ -74,9 +73,8 @@ namespace ThreadHarmonizerEditor
 			}
 			else
 			{
-				// A false result from the rewriter is reported against every file in the batch,
-				// not just the one that failed.
-				foreach (string path in validCsPaths) messages.Add(new FileInfo(path).Name + " does NOT inherit from MonoBehaviour!");
+				// A false result names the file that holds no behaviour; nothing was written.
+				foreach (string path in fileNames) messages.Add(new FileInfo(path).Name + " does NOT inherit from MonoBehaviour!");
 			}
 
 			return messages.ToArray();

@@ -159,9 +159,11 @@ namespace ThreadHarmonizerEditor
 				// expand their children.
 				if (!foldoutStates.TryAdd(node.ClassInfo.name, false) && foldoutStates[node.ClassInfo.name])
 				{
-					// Properties are listed before functions under each header.
-					wrappedGroups.AddRange(node.Properties.Select(p => new UnityDataWrapper(p, node, changeLog)));
-					wrappedGroups.AddRange(node.Functions.Select(f => new UnityDataWrapper(f, node, changeLog)));
+					// Properties are listed before functions under each header. A member's header
+					// state is worked out from the whole class, not from the filtered copy.
+					UnityClassData owner = DataIO.unityData.Find(c => c.ClassInfo == node.ClassInfo);
+					wrappedGroups.AddRange(node.Properties.Select(p => new UnityDataWrapper(p, owner, changeLog)));
+					wrappedGroups.AddRange(node.Functions.Select(f => new UnityDataWrapper(f, owner, changeLog)));
 				}
 			}
 
