@@ -23,12 +23,16 @@ namespace CodeRewriter
         protected MethodDeclarationSyntax normalUpdate = null;
         protected IEnumerable<InvocationExpressionSyntax> functionCalls;
         protected Document document;
+        // Taken while the class still sits in its tree; an edited class is detached, so its own
+        // path would lack the namespaces and containing types.
+        private readonly string classPath;
 
         internal BaseScriptChanger(CompilationUnitSyntax root, ClassDeclarationSyntax @class, Document document)
         {
             this.document = document ?? throw new ArgumentNullException(nameof(document));
             this.root = root ?? throw new ArgumentNullException(nameof(root));
             classDeclaration = @class ?? throw new ArgumentNullException(nameof(@class));
+            classPath = GetContainingPath(@class);
 
             // This query is lazy and bound to the class at construction time, so later edits to
             // classDeclaration are not reflected in it.
@@ -239,7 +243,7 @@ namespace CodeRewriter
                 // When no annotation is found, the fallback needs both the same name and the same
                 // namespace/containing-type path.
                 string className = classDeclaration?.Identifier.ValueText;
-                var wantedPath = classDeclaration is not null ? GetContainingPath(classDeclaration) : null;
+                var wantedPath = classDeclaration is not null ? classPath : null;
 
                 // Try name+path (most robust against having two root class declarations)
                 currentRoot = root.DescendantNodes()

@@ -512,9 +512,9 @@ namespace CodeRewriter
 
         private void RefreshSynchronousMainThreadWritesWithCurrentSnapshots()
         {
-            // The statements are copied with ToList before the loop, because the loop replaces
-            // classDeclaration as it goes. Blocks found later still come from the old snapshot, so
-            // ReplaceNode would find nothing for a block whose ancestor was already replaced.
+            // The blocks are all found in one snapshot and replaced together after the loop, since
+            // a block replaced alone would leave the later blocks of the snapshot out of the tree.
+            var updatedBlocks = new Dictionary<BlockSyntax, BlockSyntax>();
             foreach (var statement in classDeclaration.DescendantNodes().OfType<ExpressionStatementSyntax>().ToList())
             {
                 if (!TryGetSynchronousGetFromMainThreadBlock(statement, out var block))
@@ -560,8 +560,10 @@ namespace CodeRewriter
                 }
 
                 var updatedBlock = block.WithStatements(block.Statements.AddRange(statementsToAppend));
-                classDeclaration = classDeclaration.ReplaceNode(block, updatedBlock);
+                updatedBlocks[block] = updatedBlock;
             }
+
+            classDeclaration = classDeclaration.ReplaceNodes(updatedBlocks.Keys, (original, _) => updatedBlocks[original]);
         }
     }
 }

@@ -38,11 +38,11 @@ namespace CodeRewriter
 			if (rootReceiver == null || !ReceiverRequiresCallSiteWrapping(rootReceiver, semanticModel))
 				return false;
 
-			// The nearest enclosing loop of any kind decides the answer, so a property inside
-			// nested loops is judged against the innermost one only.
+			// The nearest enclosing for or foreach loop decides the answer, as it is the loop that
+			// gets enqueued; a while or do loop inside it is lifted along with it.
 			var containingLoop = propertyAccess.AncestorsAndSelf()
 				.OfType<StatementSyntax>()
-				.FirstOrDefault(s => s is ForStatementSyntax || s is ForEachStatementSyntax || s is ForEachVariableStatementSyntax || s is WhileStatementSyntax || s is DoStatementSyntax);
+				.FirstOrDefault(s => s is ForStatementSyntax || s is ForEachStatementSyntax || s is ForEachVariableStatementSyntax);
 
 			if (containingLoop == null)
 				return false;
@@ -62,9 +62,8 @@ namespace CodeRewriter
 			if (!ShouldEnqueueContainingLoopForPropertyAccess(originalPropertyAccess, semanticModel))
 				return false;
 
-			// The loop is searched in the current tree, and only for, foreach and deconstructing
-			// foreach count here, while the check on the original node also accepts while and do
-			// loops; in that case the method returns false and nothing is enqueued.
+			// The loop is searched in the current tree, and as in the check on the original node
+			// only for, foreach and deconstructing foreach count here.
 			var containingLoop = currentPropertyAccess.AncestorsAndSelf()
 				.OfType<StatementSyntax>()
 				.FirstOrDefault(s => s is ForStatementSyntax || s is ForEachStatementSyntax || s is ForEachVariableStatementSyntax);

@@ -68,9 +68,10 @@ namespace CodeRewriter
 
                     ExpressionSyntax initializerValue = variable.Initializer?.Value;
 
-                    // A missing initializer or a default value produces no assignment, because the
-                    // new field already starts at its default; the local simply disappears.
-                    if (initializerValue == null || IsDefaultValueExpression(initializerValue))
+                    // A missing initializer produces no assignment, because the local had to be
+                    // assigned before any read; a default value is assigned like any other, so the
+                    // field is reset on each call as the local was.
+                    if (initializerValue == null)
                     {
                         continue;
                     }

@@ -288,22 +288,22 @@ namespace CodeRewriter
         }
 
         /// <summary>
-        /// Returns an already annotated class when the root has one, even if it differs from
-        /// classDeclaration. Otherwise the class gets a fresh unique annotation and root is
-        /// replaced through the ref parameter, so the caller must use both the returned node and
-        /// the new root.
+        /// Returns classDeclaration when it already carries the annotation. Otherwise another class
+        /// of the root gives the annotation up (only one may carry it), the class gets a fresh
+        /// unique annotation and root is replaced through the ref parameter, so the caller must
+        /// use both the returned node and the new root.
         /// </summary>
         private static ClassDeclarationSyntax EnsureTrackedClassAnnotation(ref CompilationUnitSyntax root, ClassDeclarationSyntax classDeclaration)
         {
             var existingTracked = root.GetAnnotatedNodes(Helper.classDeclKey).OfType<ClassDeclarationSyntax>().FirstOrDefault();
-            if (existingTracked != null)
+            if (existingTracked == classDeclaration)
             {
                 return existingTracked;
             }
 
             var classDeclKeyAnnotation = new SyntaxAnnotation(Helper.classDeclKey, Guid.NewGuid().ToString());
-            var trackedClass = classDeclaration.WithAdditionalAnnotations(classDeclKeyAnnotation);
-            root = (CompilationUnitSyntax)root.ReplaceNode(classDeclaration, trackedClass);
+            root = root.ReplaceNodes(root.GetAnnotatedNodes(Helper.classDeclKey).Append(classDeclaration),
+                (original, node) => original == classDeclaration ? node.WithAdditionalAnnotations(classDeclKeyAnnotation) : node.WithoutAnnotations(Helper.classDeclKey));
             return root.GetAnnotatedNodes(classDeclKeyAnnotation).OfType<ClassDeclarationSyntax>().Single();
         }
 

@@ -233,5 +233,112 @@ public class Beacon : MonoBehaviourMultithreaded
             Assert.All(ping.DescendantNodes().OfType<IdentifierNameSyntax>().Where(n => n.Identifier.Text == "transform"), n => Assert.True(OnlyOnMainThread(n)));
             Assert.Equal(expected, Play(project));
         }
+
+        /// <summary>
+        /// A cache stays current after each synchronous write of its receiver; a th_ local set to
+        /// default in Update is reset each frame as a field; a loop that hands a value on is not
+        /// queued for a property read in an inner while; and each multithreaded class of a file
+        /// that the worker calls into is rewritten, not only the first.
+        /// </summary>
+        [Fact]
+        public void CachesResetsLoopsAndCalledClassesStayRightOnTheWorker()
+        {
+            string project = NewProject(("Stepper", @"using UnityEngine;
+
+public class Stepper : MonoBehaviour
+{
+    float total;
+    int frame;
+    int hits;
+
+    void Update()
+    {
+        int th_pick = default;
+        if (++frame % 3 == 0)
+            th_pick = frame;
+        if (th_pick != 0)
+            hits++;
+        transform.position = transform.position + Vector3.right;
+        total += transform.position.x;
+        transform.position = transform.position + Vector3.up;
+        total += transform.position.y;
+        if (Lamp.instance != null)
+            Lamp.instance.Ping();
+        if (Bell.instance != null)
+            Bell.instance.Ring();
+    }
+
+    void OnApplicationQuit()
+    {
+        Debug.Log($""Stepper: {total} {hits}"");
+    }
+}
+"), ("Booster", @"using UnityEngine;
+
+public class Booster : MonoBehaviour
+{
+    ParticleSystem[] systems;
+    float sum;
+
+    void Start()
+    {
+        systems = new ParticleSystem[] { gameObject.AddComponent<ParticleSystem>() };
+    }
+
+    void Update()
+    {
+        float lo = 0f, hi = 1f;
+        for (int i = 0; i < systems.Length; i++)
+        {
+            ParticleSystem ps = systems[i];
+            (lo, hi) = (hi, lo + hi);
+            int n = 0;
+            while (n < 2)
+            {
+                var main = ps.main;
+                main.startSpeedMultiplier += 0.5f;
+                n++;
+            }
+        }
+        sum += lo + hi;
+    }
+
+    void OnApplicationQuit()
+    {
+        Debug.Log($""Booster: {sum} {systems[0].main.startSpeedMultiplier}"");
+    }
+}
+"), ("Others", @"using ThreadHarmonizerEngine;
+using UnityEngine;
+
+public class Lamp : MonoBehaviourMultithreaded
+{
+    public static Lamp instance;
+
+    void Start() { instance = this; }
+
+    public void Ping() { transform.position = transform.position + Vector3.right; }
+}
+
+public class Bell : MonoBehaviourMultithreaded
+{
+    public static Bell instance;
+
+    void Start() { instance = this; }
+
+    public void Ring() { transform.position = transform.position + Vector3.up; }
+
+    void OnApplicationQuit()
+    {
+        Debug.Log($""Bell at {transform.position}"");
+    }
+}
+"));
+            string expected = Play(project, 10);
+
+            Assert.True(Change(project, true, "Stepper", "Booster").Item1);
+
+            Assert.Equal(expected, Play(project, 10));
+        }
     }
 }
