@@ -49,7 +49,7 @@ namespace ThreadHarmonizerEditor
             EditorApplication.delayCall += DelayedInitialize;
         }
 
-        private static void DelayedInitialize()
+        private static async void DelayedInitialize()
         {
             // Reflection and AssetDatabase queries are unreliable during a compile or an asset
             // import, so initialization re-queues itself until the editor is idle.
@@ -59,7 +59,8 @@ namespace ThreadHarmonizerEditor
                 return;
             }
 
-            EnsureInitializedAsync();
+            // Awaited so that a failed start is logged, as Unity logs what an async void method throws.
+            await EnsureInitializedAsync();
         }
 
         private static readonly object _initLock = new object();
@@ -99,9 +100,9 @@ namespace ThreadHarmonizerEditor
             if (guids.Length == 0)
             {
                 Debug.LogWarning($"[DataIO] Could not find template '{TemplateFileName}'.");
-                // This fallback is relative to the working directory, which is the project root,
-                // not to Assets.
-                folderPath = "ThreadHarmonizer/Resources";
+                // This fallback is the package's own folder, relative to the working directory,
+                // which is the project root.
+                folderPath = "Assets/ThreadHarmonizer/Resources";
                 return;
             }
 
@@ -507,7 +508,8 @@ namespace ThreadHarmonizerEditor
                 {
                     name = script.name,
                     enabled = existingClass != null ? existingClass.enabled : true,
-                    FilePath = script.FilePath
+                    FilePath = script.FilePath,
+                    AssetGuid = script.AssetGuid
                 };
 
                 allData.Scripts.Add(classData);
