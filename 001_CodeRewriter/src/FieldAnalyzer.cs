@@ -56,7 +56,9 @@ namespace CodeRewriter
             {
                 ct.ThrowIfCancellationRequested();
 
-                var writes = GetWritesForSymbolInClass(model, decl, sym, requireThisOrUnqualified: true);
+                // Writes through any receiver count: `other._foo = 1` changes the member as much as
+                // `_foo = 1` does, so the member is not fixed.
+                var writes = GetWritesForSymbolInClass(model, decl, sym, requireThisOrUnqualified: false);
                 if (writes == null || writes.Count == 0)
                     continue;
 
@@ -155,7 +157,7 @@ namespace CodeRewriter
             // Apply every annotation in a single ReplaceNodes pass.
             var rootAnnotated = root.ReplaceNodes(
                 annotateMap.Keys,
-                (oldNode, _) => oldNode.WithAdditionalAnnotations(annotateMap[oldNode].ToArray()));
+                (oldNode, newNode) => newNode.WithAdditionalAnnotations(annotateMap[oldNode].ToArray()));
 
             solution = solution.WithDocumentSyntaxRoot(doc.Id, rootAnnotated);
             // Annotations survive the document swap. Later steps find nodes by annotation and not
@@ -590,14 +592,15 @@ namespace CodeRewriter
             var targetType = symbol.ContainingType;
             var isStatic = symbol.IsStatic;
 
-            // Restrict to the declaring class so nested types / other partials don't
-            // contribute writes to a same-named member.
+            // Restrict to the declaring class, nested types included: a nested type can write this
+            // class's private member through an instance of it. A same-named member of a nested
+            // type never passes BindsToTarget.
             bool IsInThisDecl(SyntaxNode n)
             {
                 // Comparison is by reference against decl. This only works while decl comes from
                 // the same tree as the nodes being walked, which the re-anchoring at the top
                 // ensures.
-                return n.FirstAncestorOrSelf<TypeDeclarationSyntax>() == decl;
+                return n.AncestorsAndSelf().OfType<TypeDeclarationSyntax>().Contains(decl);
             }
 
             // Accept null receiver (bare identifier) and `this.X`. For static writes
@@ -683,8 +686,8 @@ namespace CodeRewriter
             // Direct assignments inside this class declaration.
             foreach (var a in decl.DescendantNodes().OfType<AssignmentExpressionSyntax>())
             {
-                // DescendantNodes also walks nested types. This filter discards assignments whose
-                // nearest enclosing type is a nested one.
+                // DescendantNodes also walks nested types. Their assignments are kept, since
+                // `outer._foo = 1` in a nested type writes the member too.
                 if (!IsInThisDecl(a)) continue;
                 var lhs = a.Left;
                 if (!BindsToTarget(lhs)) continue;
@@ -754,6 +757,26 @@ namespace CodeRewriter
                 result.Add(new AssignmentInfo
                 {
                     Node = sf,
+                    WriteKind = AssignmentInfo.Kind.Other,
+                    Right = null
+                });
+            }
+
+            // ref / out arguments and deconstruction targets such as `(_foo, y) = (1, 2)` write the
+            // member. An `in` argument needs a variable as well, so it too keeps the member.
+            foreach (var arg in decl.DescendantNodes().OfType<ArgumentSyntax>())
+            {
+                if (!IsInThisDecl(arg)) continue;
+                var outer = arg.Ancestors().FirstOrDefault(n => !(n is TupleExpressionSyntax || n is ArgumentSyntax));
+                if (arg.RefKindKeyword.IsKind(SyntaxKind.None)
+                    && !(arg.Parent is TupleExpressionSyntax && outer is AssignmentExpressionSyntax da && da.Left.Span.Contains(arg.Span)))
+                    continue;
+                var op = arg.Expression;
+                if (!BindsToTarget(op)) continue;
+                if (requireThisOrUnqualified && !ReceiverAllowed(op)) continue;
+                result.Add(new AssignmentInfo
+                {
+                    Node = arg,
                     WriteKind = AssignmentInfo.Kind.Other,
                     Right = null
                 });

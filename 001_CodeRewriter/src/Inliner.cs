@@ -96,6 +96,10 @@ namespace CodeRewriter
                     var replaceTarget = GetReplaceTargetByFqn(model, node, declCtx.Symbol, ct);
                     if (replaceTarget == null)
                         continue;
+                    // `a?.x` keeps its null check and its nullable type: `(a is null ? default(T) : value)`.
+                    if (replaceTarget is ConditionalAccessExpressionSyntax cond)
+                        rhs = SyntaxFactory.ParenthesizedExpression(SyntaxFactory.ParseExpression(
+                            $"{cond.Expression} is null ? default({model.GetTypeInfo(cond, ct).Type.ToMinimalDisplayString(model, cond.SpanStart)}) : {rhs}"));
 
                     // Several reference spans can widen to the same member access. Only the first
                     // replacement for a node is kept.
@@ -281,6 +285,12 @@ namespace CodeRewriter
             // Therefore, we only permit READ contexts. Any node that is the Left/operand/LValue of a
             // modifying construct is skipped.
             var parentNode = node.Parent;
+            // A qualified reference (`this.x`, `other.x`) is written through its member access.
+            if (parentNode is MemberAccessExpressionSyntax qualified && qualified.Name == node)
+            {
+                node = qualified;
+                parentNode = qualified.Parent;
+            }
 
             // Any assignment kind counts, including compound ones such as `+=`, whenever the
             // reference lies inside the left side.
@@ -456,12 +466,15 @@ namespace CodeRewriter
             }
 
             // A conditional access is taken as the target only when it binds to the same member.
-            // Otherwise the `?.` chain is left as it is.
-            if (replaceNode.Parent is ConditionalAccessExpressionSyntax cond)
+            // Otherwise the `?.` chain is left as it is. The name of `a?.x` sits in a member binding
+            // below the conditional access, and only that binding has a symbol, so the access is
+            // returned here rather than checked below.
+            if (replaceNode.Parent is MemberBindingExpressionSyntax binding
+                && binding.Parent is ConditionalAccessExpressionSyntax cond && cond.WhenNotNull == binding)
             {
-                var parentSymbol = model.GetSymbolInfo(cond, ctok).Symbol;
+                var parentSymbol = model.GetSymbolInfo(binding, ctok).Symbol;
                 if (IsSameMemberByFqn(parentSymbol, target))
-                    replaceNode = cond;
+                    return cond;
             }
 
             // Verify the final node binds to the target by FQN.

@@ -104,6 +104,17 @@ namespace CodeRewriter
             return member;
         }
 
+        // A generic member such as `Get<T>()` gets its receiver like a plain identifier does.
+        public override SyntaxNode? VisitGenericName(GenericNameSyntax node)
+        {
+            var visited = (SimpleNameSyntax)base.VisitGenericName(node)!;
+            var sym = _declModel.GetSymbolInfo(node).Symbol;
+            if (sym == null || !IsRetargetableInstanceMember(sym) || !SymbolEqualityComparer.Default.Equals(sym.ContainingType, _declaringType)
+                || node.Parent is MemberAccessExpressionSyntax mae && mae.Name == node || node.Parent is MemberBindingExpressionSyntax)
+                return visited;
+            return SyntaxFactory.MemberAccessExpression(SyntaxKind.SimpleMemberAccessExpression, CloneReceiver(), visited.WithoutTrivia()).WithTriviaFrom(node);
+        }
+
         // ---- Helpers -----------------------------------------------------------
 
         private static bool IsRetargetableInstanceMember(ISymbol symbol)

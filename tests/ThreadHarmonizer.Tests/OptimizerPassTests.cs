@@ -182,5 +182,52 @@ public class Snap : MonoBehaviour
             Assert.Contains("voidUpdate(){th_items_position.Clear();th_items_name.Clear();foreach(variteminitems){th_items_position.Add(item.position);th_items_name.Add(item.name);}}", code);
             Assert.Contains("voidParallelUpdate(){total+=th_items_position.Count+th_items_name[2].Length;}", code);
         }
+
+        [Fact]
+        public void OnlyPrivateFieldsNeverWrittenAfterTheirInitializerAreInlined()
+        {
+            string code = OptimizeAndPlayTheSame("Fixed", @"using UnityEngine;
+
+public class Fixed : MonoBehaviour
+{
+    private float step = 0.5f;
+    private int level = 1;
+    private int bonus = 2;
+    private int parsed = 0;
+    private int first = 1;
+    private int second = 2;
+    private float speed = 2f;
+    Fixed other;
+    float total;
+
+    class Setter
+    {
+        public void Set(Fixed f) { f.bonus = 3; }
+    }
+
+    void Start()
+    {
+        other = this;
+        other.level = 7;
+        new Setter().Set(this);
+        int.TryParse(""9"", out parsed);
+        (first, second) = (4, 5);
+    }
+
+    void Update()
+    {
+        total += step + level + bonus + parsed + first + second + (other?.speed ?? 0f);
+    }
+
+    void OnApplicationQuit()
+    {
+        Debug.Log($""Fixed: {total}"");
+    }
+}
+");
+            // Writes through another instance, from a nested class, by out and by deconstruction
+            // keep their fields; a read through `?.` keeps its null check.
+            Assert.Contains("total+=0.5f+level+bonus+parsed+first+second+((otherisnull?default(float?):2f)??0f);", code);
+        }
     }
 }
