@@ -108,6 +108,8 @@ namespace CodeRewriter
         public override SyntaxNode? VisitGenericName(GenericNameSyntax node)
         {
             var visited = (SimpleNameSyntax)base.VisitGenericName(node)!;
+            if (node.SyntaxTree != _declModel.SyntaxTree)
+                return visited;
             var sym = _declModel.GetSymbolInfo(node).Symbol;
             if (sym == null || !IsRetargetableInstanceMember(sym) || !SymbolEqualityComparer.Default.Equals(sym.ContainingType, _declaringType)
                 || node.Parent is MemberAccessExpressionSyntax mae && mae.Name == node || node.Parent is MemberBindingExpressionSyntax)
