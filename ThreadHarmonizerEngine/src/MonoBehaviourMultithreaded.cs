@@ -76,7 +76,7 @@ namespace ThreadHarmonizerEngine
                 }
             }
             // Null check
-            if ((object)foundNode == null)
+            if (foundNode == null)
             {
                 // A function that was never added, or was already removed, is ignored.
                 return;

@@ -75,11 +75,11 @@ namespace ThreadHarmonizerEngine
             }
             
             // Grab an object
-            GameObject _obj = new GameObject("ThreadHarmonizerManager");
+            GameObject managerObject = new GameObject("ThreadHarmonizerManager");
             // Set the instance instead of awake (since its not called manually)
-            _instance = _obj.AddComponent<ThreadHarmonizerManager>();
+            _instance = managerObject.AddComponent<ThreadHarmonizerManager>();
             // Make the object persist through scene changes.
-            DontDestroyOnLoad(_obj);
+            DontDestroyOnLoad(managerObject);
         }
 
         void Awake()
@@ -116,8 +116,7 @@ namespace ThreadHarmonizerEngine
                 threadNumber += 1;
             }
             // Clamp it to prevent issues from the player.
-            threadNumber = Mathf.Clamp(threadNumber, minThreads, maxThreads);
-            return threadNumber;
+            return Mathf.Clamp(threadNumber, minThreads, maxThreads);
         }
 
         void Update()

@@ -269,7 +269,7 @@ namespace ThreadHarmonizerEditor
 
                 AddMembers(type.GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static), classData.Properties, existingProperties);
             }
-            SafeFile(JsonUtility.ToJson(allData), unityFileName);
+            SaveFile(JsonUtility.ToJson(allData), unityFileName);
             // The list is sorted after the JSON is written, so the file keeps discovery order. In
             // memory the list is ordered ordinally, unlike the case-insensitive order
             // SortUnityData uses after a load.
@@ -792,7 +792,7 @@ namespace ThreadHarmonizerEditor
             }
 
             if (changed > 0)
-                SafeProjectFile();
+                SaveProjectFile();
 
             return changed;
         }
@@ -803,7 +803,7 @@ namespace ThreadHarmonizerEditor
         /// </summary>
         /// <param name="json">JSON string to write to a file.</param>
         /// <param name="fileName">Name of the file to write.</param>
-        private static void SafeFile(string json, string fileName)
+        private static void SaveFile(string json, string fileName)
         {
             if (string.IsNullOrEmpty(folderPath))
             {
@@ -818,17 +818,17 @@ namespace ThreadHarmonizerEditor
             AssetDatabase.ImportAsset(fullPath, ImportAssetOptions.ForceUpdate);
         }
 
-        public static void SafeProjectFile()
+        public static void SaveProjectFile()
         {
-            SafeFile(JsonUtility.ToJson(new ProjectAPIData { Scripts = plainProjectData }), projectFileName);
+            SaveFile(JsonUtility.ToJson(new ProjectAPIData { Scripts = plainProjectData }), projectFileName);
             // enabledScripts is a snapshot taken at save time, so changes to plainProjectData are
             // reflected in it only after a save or a load.
             enabledScripts = plainProjectData.Where(cd => cd.enabled).ToList();
         }
 
-        public static void SafeUnityFile()
+        public static void SaveUnityFile()
         {
-            SafeFile(JsonUtility.ToJson(new UnityAPIData { Classes = unityData }), unityFileName);
+            SaveFile(JsonUtility.ToJson(new UnityAPIData { Classes = unityData }), unityFileName);
             AnalyzeUnityData();
         }
 

@@ -65,9 +65,9 @@ namespace ThreadHarmonizerEditor
         protected abstract void BuildFlatList();
         protected abstract void ApplyFilter();
         protected abstract void SetAllFoldersExpanded(bool state);
-        protected abstract void OnSaveAPIsToJSON();
+        protected abstract void OnSave();
         protected abstract void OnReload();
-        protected abstract void SetAllLeafNodesEnabled(bool enabled);
+        protected abstract void SetAllItemsEnabled(bool enabled);
         
         #endregion
 
@@ -174,8 +174,8 @@ namespace ThreadHarmonizerEditor
         {
             var row = new VisualElement() { name = "button-area-top" };
 
-            var selectAllButton = CreateButton("Select All", () => SetAllLeafNodesEnabled(true));
-            var clearAllButton = CreateButton("Clear All", () => SetAllLeafNodesEnabled(false));
+            var selectAllButton = CreateButton("Select All", () => SetAllItemsEnabled(true));
+            var clearAllButton = CreateButton("Clear All", () => SetAllItemsEnabled(false));
             var expandButton = CreateButton("Expand", () => SetAllFoldersExpanded(true));
             var collapseButton = CreateButton("Collapse", () => SetAllFoldersExpanded(false));
 
@@ -192,7 +192,7 @@ namespace ThreadHarmonizerEditor
             // Reuses the top toolbar's name, so both rows pick up the same stylesheet rules.
             var bottomRow = new VisualElement() { name = "button-area-top" };
 
-            _saveButton = CreateButton("Save", OnSaveAPIsToJSON);
+            _saveButton = CreateButton("Save", OnSave);
             // Save and Reload stay disabled until UpdateButtons sees a pending change.
             _saveButton.SetEnabled(false);
             bottomRow.Add(_saveButton);

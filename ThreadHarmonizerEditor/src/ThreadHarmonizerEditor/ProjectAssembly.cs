@@ -191,7 +191,7 @@ namespace ThreadHarmonizerEditor
                 for (int i = 1; i < parts.Length; i++)
                 {
                     var children = parent != null
-                        ? (IReadOnlyList<ProjectDataWrapper>)parent.ChildItems
+                        ? parent.ChildItems
                         : wrappedGroups;
 
                     // Folders are matched by name among the parent's children, so two scripts in
@@ -248,11 +248,11 @@ namespace ThreadHarmonizerEditor
 
         #region FileIndexing
 
-        protected override void OnSaveAPIsToJSON()
+        protected override void OnSave()
         {
             // Writes the current state to disk, then forgets the log so Reload no longer reverts
             // what was just saved.
-            DataIO.SafeProjectFile();
+            DataIO.SaveProjectFile();
             changeLog.Clear();
             UpdateButtons();
         }
@@ -270,7 +270,7 @@ namespace ThreadHarmonizerEditor
         /// Applies the state to every row, folders included, whether or not the search filter
         /// currently shows it.
         /// </summary>
-        protected override void SetAllLeafNodesEnabled(bool enabled)
+        protected override void SetAllItemsEnabled(bool enabled)
         {
             foreach (var item in wrappedGroups)
             {

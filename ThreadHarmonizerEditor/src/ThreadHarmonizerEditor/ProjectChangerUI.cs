@@ -29,10 +29,10 @@ namespace ThreadHarmonizerEditor
         private ProjectVersion m_lastChange;
         /// <summary>
         /// Sorted, search-filtered view of m_lastChange.Scripts that is handed to the ListView; it
-        /// stays null until InternalFilterSciprts has run once.
+        /// stays null until InternalFilterScripts has run once.
         /// </summary>
         private List<ScriptEntry> m_filteredScripts;
-        private ListView m_listView;
+        private ListView scriptsListView;
 
         private Button optimizeBtn;
         private Button normalizeBtn;
@@ -82,7 +82,7 @@ namespace ThreadHarmonizerEditor
 
         #endregion
 
-        #region ONION
+        #region Drawing and actions
 
         private void DrawHeader(VisualElement root)
         {
@@ -189,7 +189,7 @@ namespace ThreadHarmonizerEditor
             Repaint();
         }
 
-        private VisualElement MakeListItem()
+        private VisualElement MakeScriptRow()
         {
             var row = new VisualElement()
             {
@@ -226,7 +226,7 @@ namespace ThreadHarmonizerEditor
                 return;
             }
 
-            // userData is attached in BindListItem; a row that has not been bound yet carries no
+            // userData is attached in BindScriptRow; a row that has not been bound yet carries no
             // entry and is ignored.
             VisualElement element = evt.currentTarget as VisualElement;
             ScriptEntry entry = element?.userData as ScriptEntry;
@@ -250,11 +250,11 @@ namespace ThreadHarmonizerEditor
             }
         }
 
-        private void BindListItem(VisualElement element, int index)
+        private void BindScriptRow(VisualElement element, int index)
         {
             // The cast holds because itemsSource is only ever set to a List<ScriptEntry>, both in
             // DrawScriptsContainer and in UpdateWindow.
-            List<ScriptEntry> scriptsSource = (List<ScriptEntry>)m_listView.itemsSource;
+            List<ScriptEntry> scriptsSource = (List<ScriptEntry>)scriptsListView.itemsSource;
             ScriptEntry entry = scriptsSource[index];
             // Rows are recycled, so the entry is reattached on every bind for the mouse handler to
             // read.
@@ -273,23 +273,21 @@ namespace ThreadHarmonizerEditor
             scriptsContainer.style.marginTop = 2f;
             scriptsContainer.style.marginBottom = 4f;
 
-            // Fixed row height in pixels; the ListView virtualizes its rows based on this value.
-            const float rowHeight = 21f;
             // m_filteredScripts can still be null when no saved record was loaded, so an empty
             // list is passed instead.
-            m_listView = new ListView(
+            scriptsListView = new ListView(
                 m_filteredScripts ?? new List<ScriptEntry>(),
                 rowHeight,
-                MakeListItem,
-                BindListItem)
+                MakeScriptRow,
+                BindScriptRow)
             {
                 name = "list-view",
                 showBorder = true,
                 reorderable = false
             };
-            m_listView.style.height = 150f;
+            scriptsListView.style.height = 150f;
 
-            scriptsContainer.Add(m_listView);
+            scriptsContainer.Add(scriptsListView);
             root.Add(scriptsContainer);
         }
 
@@ -303,7 +301,7 @@ namespace ThreadHarmonizerEditor
             // Create the buttons once
             optimizeBtn = CreateButton("Optimize", OnOptimize);
             normalizeBtn = CreateButton("Normalize", OnNormalize);
-            undoBtn = CreateButton("Restore", OnReset);
+            undoBtn = CreateButton("Restore", OnRestore);
 
             // Add buttons to the container
             buttonGroup.Add(optimizeBtn);
@@ -336,9 +334,9 @@ namespace ThreadHarmonizerEditor
                 operationLabel: "Normalization");
         }
 
-        private void OnReset()
+        private void OnRestore()
         {
-            _ = RunResetAsync();
+            _ = RunRestoreAsync();
         }
 
         private async Task RunProjectChangeAsync(bool optimize, string dialogTitle, string dialogMessage, string confirmText, string operationLabel)
@@ -402,7 +400,7 @@ namespace ThreadHarmonizerEditor
             UpdateButtons();
         }
 
-        private async Task RunResetAsync()
+        private async Task RunRestoreAsync()
         {
             // Restore swaps contents: the files' current text becomes the new backup, so pressing
             // Restore again re-applies the state that was just undone.
@@ -518,7 +516,7 @@ namespace ThreadHarmonizerEditor
                 // The new set replaces the previous backup even when it is empty, and an empty set
                 // leaves Restore disabled.
                 m_lastChange = newChanges;
-                InternalFilterSciprts();
+                InternalFilterScripts();
             }
 
             return success;
@@ -581,7 +579,7 @@ namespace ThreadHarmonizerEditor
             }
 
             m_lastChange = versionForNextReverseAction;
-            InternalFilterSciprts();
+            InternalFilterScripts();
         }
 
         private static string ResolveStoredScriptAbsolutePath(ScriptEntry entry)
@@ -628,10 +626,10 @@ namespace ThreadHarmonizerEditor
 
         private void UpdateWindow()
         {
-            if (m_listView != null)
+            if (scriptsListView != null)
             {
-                m_listView.itemsSource = m_filteredScripts ?? new List<ScriptEntry>();
-                m_listView.Rebuild();
+                scriptsListView.itemsSource = m_filteredScripts ?? new List<ScriptEntry>();
+                scriptsListView.Rebuild();
             }
 
             UpdateHeaderInfo();
@@ -734,9 +732,8 @@ namespace ThreadHarmonizerEditor
         {
             // The template asset only serves to locate its folder; the returned path is relative
             // to the project root.
-            var setupScript = UnityEngine.Resources.Load<TextAsset>("01-C# Script (Multithreaded)-NewClass.cs");
-            var path = Path.GetDirectoryName(AssetDatabase.GetAssetPath(setupScript));
-            return path;
+            var template = UnityEngine.Resources.Load<TextAsset>("01-C# Script (Multithreaded)-NewClass.cs");
+            return Path.GetDirectoryName(AssetDatabase.GetAssetPath(template));
         }
 
         private void LoadLastChanges()
@@ -755,7 +752,7 @@ namespace ThreadHarmonizerEditor
             // JsonUtility returns null for empty JSON, and a null record would make
             // UpdateHeaderInfo throw.
             m_lastChange = JsonUtility.FromJson<ProjectVersion>(json);
-            InternalFilterSciprts();
+            InternalFilterScripts();
         }
 
         #endregion
@@ -765,10 +762,10 @@ namespace ThreadHarmonizerEditor
         protected override void ApplyFilter()
         {
             base.ApplyFilter();
-            InternalFilterSciprts();
+            InternalFilterScripts();
         }
 
-        private void InternalFilterSciprts()
+        private void InternalFilterScripts()
         {
             if (m_lastChange == null)
             {

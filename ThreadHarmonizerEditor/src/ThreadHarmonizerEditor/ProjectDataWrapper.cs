@@ -13,8 +13,8 @@ namespace ThreadHarmonizerEditor
 		const int DefaultGap = 20;
 
 		readonly ProjectDataWrapper parent;
-		readonly System.Collections.Generic.List<ProjectDataWrapper> childItems = new System.Collections.Generic.List<ProjectDataWrapper>();
-		readonly System.Collections.Generic.HashSet<APIItem> changeLog;
+		readonly List<ProjectDataWrapper> childItems = new List<ProjectDataWrapper>();
+		readonly HashSet<APIItem> changeLog;
 
 		bool layoutFoldout;
 		bool matchesFilter = true;
@@ -24,7 +24,7 @@ namespace ThreadHarmonizerEditor
 		internal bool Visible { get; private set; }
 		internal ProjectScriptItem ClassItem { get; }
 		internal ProjectDataWrapper Parent => parent;
-		internal System.Collections.Generic.IReadOnlyList<ProjectDataWrapper> ChildItems => childItems;
+		internal IReadOnlyList<ProjectDataWrapper> ChildItems => childItems;
 
 		internal bool Foldout
 		{
@@ -43,11 +43,11 @@ namespace ThreadHarmonizerEditor
 			set => SetEnabled(value);
 		}
 
-		ProjectDataWrapper(ProjectScriptItem classItem, ProjectDataWrapper parent, bool isHeader, bool foldout, System.Collections.Generic.HashSet<APIItem> changeLog)
+		ProjectDataWrapper(ProjectScriptItem classItem, ProjectDataWrapper parent, bool isHeader, bool foldout, HashSet<APIItem> changeLog)
 		{
-			ClassItem = classItem ?? throw new System.ArgumentNullException(nameof(classItem));
+			ClassItem = classItem ?? throw new ArgumentNullException(nameof(classItem));
 			this.parent = parent;
-			this.changeLog = changeLog ?? throw new System.ArgumentNullException(nameof(changeLog));
+			this.changeLog = changeLog ?? throw new ArgumentNullException(nameof(changeLog));
 			IsHeader = isHeader;
 			layoutFoldout = foldout;
 			// Indent grows 20 per tree level plus 10 for leaves, e.g. a leaf under a root header:
@@ -60,14 +60,14 @@ namespace ThreadHarmonizerEditor
 			RefreshOwnVisibility();
 		}
 
-		internal ProjectDataWrapper(ProjectScriptItem classItem, ProjectDataWrapper parent, System.Collections.Generic.HashSet<APIItem> changeLog)
+		internal ProjectDataWrapper(ProjectScriptItem classItem, ProjectDataWrapper parent, HashSet<APIItem> changeLog)
 			: this(classItem, parent, false, false, changeLog) { }
 
 		/// <summary>
 		/// Folder row: a header over an item of its own. It starts expanded, because BuildFlatList
 		/// leaves out the scripts under a collapsed folder.
 		/// </summary>
-		internal ProjectDataWrapper(bool enabled, string name, ProjectDataWrapper parent, System.Collections.Generic.HashSet<APIItem> changeLog)
+		internal ProjectDataWrapper(bool enabled, string name, ProjectDataWrapper parent, HashSet<APIItem> changeLog)
 			: this(new ProjectScriptItem { name = name, enabled = enabled }, parent, true, true, changeLog) { }
 
 		void SetEnabled(bool value)

@@ -33,8 +33,8 @@ namespace ThreadHarmonizerEditor
 
         internal static void CreateCsFile(string pathName)
         {
-            var getText = UnityEngine.Resources.Load<TextAsset>("01-C# Script (Multithreaded)-NewClass.cs");
-            var content = getText.text;
+            var template = UnityEngine.Resources.Load<TextAsset>("01-C# Script (Multithreaded)-NewClass.cs");
+            var content = template.text;
 
             var scriptName = Path.GetFileNameWithoutExtension(pathName);
             // Spaces are removed so the name typed by the user becomes a valid class name in place

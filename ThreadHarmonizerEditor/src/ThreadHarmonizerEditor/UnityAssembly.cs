@@ -138,14 +138,14 @@ namespace ThreadHarmonizerEditor
 		protected override void DrawScrollArea()
 		{
 			// Fixed row height of 21 pixels; the list view uses it for virtualization.
-			listView = new ListView(wrappedGroups, 21, MakeListItem, BindListItem) { name = "list-view" };
+			listView = new ListView(wrappedGroups, rowHeight, MakeListItem, BindListItem) { name = "list-view" };
 			listView.showBorder = true;
 			listView.reorderable = false;
 			ApplyFilter();
 		}
 
 		/// <summary>
-		/// Turns the monoNode list into a flat list
+		/// Turns the filtered groups into a flat list
 		/// </summary>
 		protected override void BuildFlatList()
 		{
@@ -215,10 +215,10 @@ namespace ThreadHarmonizerEditor
 
 		// --- Toolbar and Global Logic ---
 
-		protected override void OnSaveAPIsToJSON()
+		protected override void OnSave()
 		{
 			// Saving makes current values the baseline, so the pending change log is emptied.
-			DataIO.SafeUnityFile();
+			DataIO.SaveUnityFile();
 			changeLog.Clear();
 			UpdateButtons();
 		}
@@ -247,7 +247,7 @@ namespace ThreadHarmonizerEditor
 		/// <summary>
 		/// Acts only on filtered items, so with a search active just the matching members change.
 		/// </summary>
-		protected override void SetAllLeafNodesEnabled(bool enabled)
+		protected override void SetAllItemsEnabled(bool enabled)
 		{
 			foreach (UnityClassData classItem in filteredGroups)
 			{

@@ -1,4 +1,4 @@
-#if !CODERWITER_ALONE
+#if !CODEREWRITER_ALONE
 namespace Microsoft.CodeAnalysis
 {
 	internal sealed class EmbeddedAttribute : System.Attribute { }
