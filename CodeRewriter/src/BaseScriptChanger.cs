@@ -200,7 +200,7 @@ namespace CodeRewriter
         /// Moves the statements of <paramref name="start"/> to the end of the body of
         /// <paramref name="goal"/>, and leaves <paramref name="start"/> with an empty body.
         /// </summary>
-        protected void SwapMethodBody(ref MethodDeclarationSyntax start, ref MethodDeclarationSyntax goal)
+        protected void MoveMethodBody(ref MethodDeclarationSyntax start, ref MethodDeclarationSyntax goal)
         {
             // Without a block body on both sides (expression-bodied or abstract methods) nothing
             // changes and both refs stay as they were.
@@ -213,10 +213,10 @@ namespace CodeRewriter
 
             // Preserve close brace trivia (comments closing start's body); the line break after
             // start's brace stays out, or it would leave a blank line before goal's brace.
-            var closeBracetrivia = start.Body.CloseBraceToken.LeadingTrivia
+            var closeBraceTrivia = start.Body.CloseBraceToken.LeadingTrivia
                                     .AddRange(goal.Body.CloseBraceToken.LeadingTrivia);
 
-            var newCloseBrace = goal.Body.CloseBraceToken.WithLeadingTrivia(closeBracetrivia);
+            var newCloseBrace = goal.Body.CloseBraceToken.WithLeadingTrivia(closeBraceTrivia);
 
             // Create new body with goal’s open brace + merged statements + new close brace
             var newBody = SyntaxFactory.Block(
@@ -234,11 +234,11 @@ namespace CodeRewriter
         protected void UpdateRoot()
         {
             // SingleOrDefault throws if more than one class carries the tracking annotation.
-            var currentRoot = root.GetAnnotatedNodes(Helper.classDeclKey)
+            var trackedClass = root.GetAnnotatedNodes(Helper.classDeclKey)
                 .OfType<ClassDeclarationSyntax>()
                 .SingleOrDefault();
 
-            if (currentRoot == null)
+            if (trackedClass == null)
             {
                 // When no annotation is found, the fallback needs both the same name and the same
                 // namespace/containing-type path.
@@ -246,18 +246,18 @@ namespace CodeRewriter
                 var wantedPath = classDeclaration is not null ? classPath : null;
 
                 // Try name+path (most robust against having two root class declarations)
-                currentRoot = root.DescendantNodes()
+                trackedClass = root.DescendantNodes()
                     .OfType<ClassDeclarationSyntax>()
                     .FirstOrDefault(c => c.Identifier.ValueText == className &&
                                          GetContainingPath(c) == wantedPath);
             }
 
-            if (currentRoot == null)
+            if (trackedClass == null)
                 throw new InvalidOperationException("Could not locate the tracked class in the current root.");
 
             // Must run before the document is synced, otherwise the document would receive a root
             // without the class edits.
-            root = root.ReplaceNode(currentRoot, classDeclaration);
+            root = root.ReplaceNode(trackedClass, classDeclaration);
         }
         
         protected async Task<SemanticModel> GetCurrentModelAsync(CancellationToken ct = default)

@@ -142,7 +142,7 @@ namespace CodeRewriter
                 .Where(a =>
                 {
                     string name = a.GetName().Name;
-                    return Helper.unityAssemblyNames.Any(prefix => name.StartsWith(prefix, StringComparison.Ordinal)) || name == Helper.usingHarmonizer ||
+                    return Helper.unityAssemblyNamePrefixes.Any(prefix => name.StartsWith(prefix, StringComparison.Ordinal)) || name == Helper.usingHarmonizer ||
                            name == "mscorlib" || name == "netstandard" || name.StartsWith("System", StringComparison.Ordinal);
                 })
                 .Select(a => MetadataReference.CreateFromFile(a.Location));

@@ -75,14 +75,14 @@ namespace CodeRewriter
 
                 var canonicalRhs = simpleWrites[0].Right;
 
-                var uniformIRhs = ParenthesizeIfNeeded(canonicalRhs.WithoutTrivia());
+                var firstRhs = ParenthesizeIfNeeded(canonicalRhs.WithoutTrivia());
                 bool allIdenticalRhs = true;
                 for (int i = 1; i < simpleWrites.Count; i++)
                 {
                     var rhsI = ParenthesizeIfNeeded(simpleWrites[i].Right.WithoutTrivia());
                     // Equivalence here is purely syntactic. Two writes `Foo.Bar` and `Bar` that
                     // bind to the same symbol still count as different, and the member is skipped.
-                    if (!SyntaxFactory.AreEquivalent(uniformIRhs.WithoutTrivia(),
+                    if (!SyntaxFactory.AreEquivalent(firstRhs.WithoutTrivia(),
                                                     rhsI.WithoutTrivia()))
                     {
                         allIdenticalRhs = false;
@@ -107,7 +107,7 @@ namespace CodeRewriter
 
                 // Capacity is at least 1 so that an empty simpleWrites cannot yield a
                 // zero-capacity list. Also, simpleWrites is never empty at this point.
-                var rawWrites = new List<SyntaxAnnotation>(Math.Max(1, simpleWrites.Count));
+                var writeAnnos = new List<SyntaxAnnotation>(Math.Max(1, simpleWrites.Count));
                 foreach (var wi in simpleWrites)
                 {
                     // Initializer writes (EqualsValueClauseSyntax) get no write-statement
@@ -122,17 +122,17 @@ namespace CodeRewriter
                     // One node may collect several annotations, for example a statement shared by
                     // many members. The map is keyed by node, so each node is replaced only once
                     // in the batch.
-                    if (!annotateMap.TryGetValue(exprStmt, out var l1))
-                        annotateMap[exprStmt] = l1 = new List<SyntaxAnnotation>(1);
-                    l1.Add(anno);
-                    rawWrites.Add(anno);
+                    if (!annotateMap.TryGetValue(exprStmt, out var writeStmtAnnos))
+                        annotateMap[exprStmt] = writeStmtAnnos = new List<SyntaxAnnotation>(1);
+                    writeStmtAnnos.Add(anno);
+                    writeAnnos.Add(anno);
                 }
 
                 var declAnno = new SyntaxAnnotation("INLINE_DECL");
 
-                if (!annotateMap.TryGetValue(declSyntax, out var l2))
-                    annotateMap[declSyntax] = l2 = new List<SyntaxAnnotation>(1);
-                l2.Add(declAnno);
+                if (!annotateMap.TryGetValue(declSyntax, out var declAnnos))
+                    annotateMap[declSyntax] = declAnnos = new List<SyntaxAnnotation>(1);
+                declAnnos.Add(declAnno);
 
                 var rhsSourceNode = GetRhsSourceNode(simpleWrites[0]);
                 // If this bails out, declAnno has already been placed in annotateMap but no plan
@@ -140,13 +140,13 @@ namespace CodeRewriter
                 if (rhsSourceNode == null)
                     continue;
                 var rhsAnno = new SyntaxAnnotation("INLINE_RHS");
-                if (!annotateMap.TryGetValue(rhsSourceNode, out var l3))
-                    annotateMap[rhsSourceNode] = l3 = new List<SyntaxAnnotation>(1);
-                l3.Add(rhsAnno);
+                if (!annotateMap.TryGetValue(rhsSourceNode, out var rhsAnnos))
+                    annotateMap[rhsSourceNode] = rhsAnnos = new List<SyntaxAnnotation>(1);
+                rhsAnnos.Add(rhsAnno);
 
                 plans.Add(new InlinePlan(
                     declDocId: doc.Id,
-                    writeAnnos: rawWrites,
+                    writeAnnos: writeAnnos,
                     declAnno: declAnno,
                     rhsAnno: rhsAnno));
             }
@@ -185,10 +185,10 @@ namespace CodeRewriter
             }
 
             // Remove leftover write-only assignment statements.
-            Document doc2 = solution.GetDocument(doc.Id);
+            Document currentDoc = solution.GetDocument(doc.Id);
             // The root is re-read after inlining. Any node taken from the pre-inlining root would
             // belong to a stale tree and fail in RemoveNodes.
-            root = (CompilationUnitSyntax)await doc2.GetSyntaxRootAsync(ct).ConfigureAwait(false);
+            root = (CompilationUnitSyntax)await currentDoc.GetSyntaxRootAsync(ct).ConfigureAwait(false);
 
             var allWriteStmtNodes = new List<SyntaxNode>();
             for (int i = 0; i < plans.Count; i++)
@@ -217,7 +217,7 @@ namespace CodeRewriter
                 // line break after a removed line goes with it, so no blank line is left behind.
                 allWriteStmtNodes.Sort((a, b) => b.SpanStart.CompareTo(a.SpanStart));
                 var rootEdited = root.RemoveNodes(allWriteStmtNodes, SyntaxRemoveOptions.KeepLeadingTrivia);
-                solution = solution.WithDocumentSyntaxRoot(doc2.Id, rootEdited);
+                solution = solution.WithDocumentSyntaxRoot(currentDoc.Id, rootEdited);
             }
 
             // Now delete the inlined members' declarations. Deletion happens after
@@ -229,15 +229,15 @@ namespace CodeRewriter
                 if (declAnno == null) continue;
                 // All declarations are grouped under the starting document's id, because every
                 // declSyntax was tagged in that document's tree.
-                if (!declAnnosByDoc.TryGetValue(doc.Id, out var l4))
-                    declAnnosByDoc[doc.Id] = l4 = new List<SyntaxAnnotation>(4);
-                l4.Add(declAnno);
+                if (!declAnnosByDoc.TryGetValue(doc.Id, out var docDeclAnnos))
+                    declAnnosByDoc[doc.Id] = docDeclAnnos = new List<SyntaxAnnotation>(4);
+                docDeclAnnos.Add(declAnno);
             }
 
             foreach (var kvp in declAnnosByDoc)
             {
-                doc2 = solution.GetDocument(kvp.Key);
-                root = (CompilationUnitSyntax)await doc2.GetSyntaxRootAsync(ct).ConfigureAwait(false);
+                currentDoc = solution.GetDocument(kvp.Key);
+                root = (CompilationUnitSyntax)await currentDoc.GetSyntaxRootAsync(ct).ConfigureAwait(false);
 
                 foreach (var anno in kvp.Value
                     .Select(a => (a, node: root.GetAnnotatedNodes(a).FirstOrDefault()))
@@ -260,15 +260,15 @@ namespace CodeRewriter
                         // and `b` keeps its declaration.
                         if (declarator.Parent?.Parent is FieldDeclarationSyntax fld)
                         {
-                            var var = fld.Declaration.Variables;
+                            var variables = fld.Declaration.Variables;
                             // The last declarator removes the whole field. A field with zero
                             // variables would not be valid C#.
-                            if (var.Count == 1)
+                            if (variables.Count == 1)
                                 root = root.RemoveNode(fld, SyntaxRemoveOptions.KeepLeadingTrivia);
                             else
                             {
                                 var newFld = fld.WithDeclaration(
-                                    fld.Declaration.WithVariables(var.Remove(declarator)));
+                                    fld.Declaration.WithVariables(variables.Remove(declarator)));
                                 root = root.ReplaceNode(fld, newFld);
                             }
                         }
@@ -287,7 +287,7 @@ namespace CodeRewriter
                     }
                 }
 
-                solution = solution.WithDocumentSyntaxRoot(doc2.Id, root);
+                solution = solution.WithDocumentSyntaxRoot(currentDoc.Id, root);
             }
 
             return solution;
@@ -639,11 +639,9 @@ namespace CodeRewriter
             // the target member, while rejecting writes through other instances.
             bool BindsToTarget(ExpressionSyntax lhs)
             {
-                var info = model.GetSymbolInfo(lhs);
-                var sym = info.Symbol;
                 // A null symbol, such as an unresolved or ambiguous binding, never equals the
                 // target. Such writes are not counted.
-                return SymbolEqualityComparer.Default.Equals(sym, targetMember);
+                return SymbolEqualityComparer.Default.Equals(model.GetSymbolInfo(lhs).Symbol, targetMember);
             }
 
             // Field initializers in decl.

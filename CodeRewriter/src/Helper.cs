@@ -34,7 +34,7 @@ namespace CodeRewriter
         /// Matched as ordinal prefixes of the assembly name, not exact names, so "Unity." covers
         /// every Unity package assembly.
         /// </summary>
-        public static HashSet<string> unityAssemblyNames = new HashSet<string>
+        public static HashSet<string> unityAssemblyNamePrefixes = new HashSet<string>
 {
     "UnityEngine", // Most common
     "Unity.",      // Catches all Unity packages (Unity.Mathematics, Unity.Burst, etc.)
@@ -127,7 +127,7 @@ namespace CodeRewriter
                     // The new directive is normalized on its own to four-space indent and CRLF,
                     // matching what the rest of the rewriter emits, and ends its own line, so a
                     // blank line between the usings and the code is kept.
-                    var usingToAdd = SyntaxFactory.UsingDirective(SyntaxFactory.ParseName($"{usingHarmonizer}"))
+                    var usingToAdd = SyntaxFactory.UsingDirective(SyntaxFactory.ParseName(usingHarmonizer))
                     .NormalizeWhitespace(indentation: "    ", eol: "\r\n").WithTrailingTrivia(SyntaxFactory.ElasticCarriageReturnLineFeed);
                     root = root.AddUsings(usingToAdd);
                 }
@@ -141,7 +141,7 @@ namespace CodeRewriter
         /// </summary>
         internal static void RemoveEmptyMethods(ref ClassDeclarationSyntax classDeclaration)
         {
-            var emptyVoidMethods = classDeclaration.Members
+            var emptyMethods = classDeclaration.Members
                 .OfType<MethodDeclarationSyntax>()
                 .Where(method =>
                 (method.Body != null && !method.Body.Statements.Any()) || (method.ExpressionBody != null && method.ExpressionBody.Expression.IsKind(SyntaxKind.NullLiteralExpression)))
@@ -149,9 +149,9 @@ namespace CodeRewriter
 
             // Tracking is needed because each RemoveNode yields a new tree, and the original nodes
             // no longer belong to it.
-            classDeclaration = classDeclaration.TrackNodes(emptyVoidMethods);
+            classDeclaration = classDeclaration.TrackNodes(emptyMethods);
 
-            foreach (var emptyMethod in emptyVoidMethods)
+            foreach (var emptyMethod in emptyMethods)
             {
                 var currentMethod = classDeclaration.GetCurrentNode(emptyMethod);
                 // A node that was already dropped, for example by an earlier removal, comes back
@@ -484,7 +484,7 @@ namespace CodeRewriter
             {
                 string assemblyName = currentType.ContainingAssembly?.Name;
                 if (!string.IsNullOrEmpty(assemblyName) &&
-                    unityAssemblyNames.Any(prefix => assemblyName.StartsWith(prefix, StringComparison.Ordinal)))
+                    unityAssemblyNamePrefixes.Any(prefix => assemblyName.StartsWith(prefix, StringComparison.Ordinal)))
                 {
                     return true;
                 }
@@ -625,10 +625,7 @@ namespace CodeRewriter
                 return false;
             }
 
-            bool isTargetSymbol =
-                TypeHierarchyContainsConfiguredMember(symbol.ContainingType, symbol.Name, DataIO._functionMap);
-
-            return isTargetSymbol;
+            return TypeHierarchyContainsConfiguredMember(symbol.ContainingType, symbol.Name, DataIO._functionMap);
         }
 
         #endregion

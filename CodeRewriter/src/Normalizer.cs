@@ -59,7 +59,7 @@ namespace CodeRewriter
                 var update = GetMethod(Helper.update);
                 if (InvocationMatches(addCall, Helper.addFunc, Helper.parUpdate) && method != null)
                 {
-                    SwapMethodBody(ref method, ref update);
+                    MoveMethodBody(ref method, ref update);
                     ReplaceMethodInClass(method);
                 }
                 // A registered method with an empty body (the template's) is removed below, so it

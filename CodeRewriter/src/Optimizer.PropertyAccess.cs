@@ -194,9 +194,9 @@ namespace CodeRewriter
 
 			if (currentPropertyAccess.Parent is PostfixUnaryExpressionSyntax postfixUnary && (postfixUnary.IsKind(SyntaxKind.PostIncrementExpression) || postfixUnary.IsKind(SyntaxKind.PostDecrementExpression)))
 			{
-				if (currentPropertyAccess.Parent.Parent is StatementSyntax unaryStmt2 && ContainsPreprocessorDirectives(unaryStmt2))
+				if (currentPropertyAccess.Parent.Parent is StatementSyntax unaryStmt && ContainsPreprocessorDirectives(unaryStmt))
 				{
-					if (TryReplaceStatementWithEnqueue(unaryStmt2))
+					if (TryReplaceStatementWithEnqueue(unaryStmt))
 						return;
 				}
 				var unaryText = currentPropertyAccess.Parent.ToString();
@@ -326,13 +326,13 @@ namespace CodeRewriter
 		/// </summary>
 		bool CheckForAssignment(ExpressionSyntax originalPropertyAccess, ExpressionSyntax currentPropertyAccess, string variableName, string normalizedPropertyName, SemanticModel semanticModel)
 		{
-			bool statementIsSimpleAssignment = false;
+			bool isAssignmentTarget = false;
 			bool isStrictlySimpleAssignment = false;
 
 			// If currentPropertyAccess is the left-hand side of an AssignmentExpression, mark it
 			if (currentPropertyAccess?.Parent is AssignmentExpressionSyntax currentAssign && currentAssign.Left == currentPropertyAccess)
 			{
-				statementIsSimpleAssignment = true;
+				isAssignmentTarget = true;
 				isStrictlySimpleAssignment = currentAssign.IsKind(SyntaxKind.SimpleAssignmentExpression);
 			}
 
@@ -359,7 +359,7 @@ namespace CodeRewriter
 
 			// The result reports any assignment to the property, compound ones included, not only
 			// plain `=`.
-			return statementIsSimpleAssignment;
+			return isAssignmentTarget;
 		}
 
 		async Task SetupBasicFunctions()

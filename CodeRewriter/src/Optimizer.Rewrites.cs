@@ -987,10 +987,9 @@ namespace CodeRewriter
             var ownNames = statement.DescendantNodes().OfType<VariableDeclaratorSyntax>().Select(v => v.Identifier.ValueText)
                 .Concat(statement.DescendantNodesAndSelf().OfType<ForEachStatementSyntax>().Select(f => f.Identifier.ValueText));
             var writesVariables = GetWrittenNames(statement).Except(ownNames, StringComparer.Ordinal).Any();
-            var target = statement;
-            var lifted = (StatementSyntax)SyntaxFactory.ParseStatement(statement.WithoutTrivia().ToString());
-            var captures = writesVariables ? new List<StatementSyntax>() : CaptureChangingLocals(target, ref lifted);
-            ReplaceStatement(target, captures.Append(BuildMainThreadStatement(writesVariables ? Helper.getFromMain : Helper.enqueue, new[] { lifted })).ToArray());
+            var lifted = SyntaxFactory.ParseStatement(statement.WithoutTrivia().ToString());
+            var captures = writesVariables ? new List<StatementSyntax>() : CaptureChangingLocals(statement, ref lifted);
+            ReplaceStatement(statement, captures.Append(BuildMainThreadStatement(writesVariables ? Helper.getFromMain : Helper.enqueue, new[] { lifted })).ToArray());
             return true;
         }
 

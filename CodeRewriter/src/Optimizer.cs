@@ -116,7 +116,7 @@ namespace CodeRewriter
             var syntaxTreeToDocumentId = await BuildSyntaxTreeToDocumentIdMapAsync(ct).ConfigureAwait(false);
             var currentTypeKey = GetContainingTypeKey(classDeclaration);
 
-            var contexts = affectedMethods
+            return affectedMethods
                 .Where(method => method?.SyntaxTree != null)
                 .Select(method =>
                 {
@@ -142,8 +142,6 @@ namespace CodeRewriter
                                             .ToList()
                 })
                 .ToList();
-
-            return contexts;
         }
 
         /// <summary>

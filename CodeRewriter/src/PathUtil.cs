@@ -50,7 +50,7 @@ namespace CodeRewriter
                     // assetRelative "a/b.cs".
                     var assetRelative = string.Join("/", segs.Skip(2));
 
-                    // 1) Try official resolution (works for embedded & local packages)
+                    // Try official resolution (works for embedded & local packages)
                     var pkgInfo = PackageInfo.FindForAssetPath($"Packages/{packageName}");
                     // A package may be found but have no folder on disk; then the cache search
                     // below still runs.
@@ -62,7 +62,7 @@ namespace CodeRewriter
                         if (File.Exists(abs)) return abs;
                     }
 
-                    // 1.5) Try the project's package cache (UPM packages installed via URL/git)
+                    // Try the project's package cache (UPM packages installed via URL/git)
                     var cacheDir = Path.Combine(ProjectRoot, "Library/PackageCache");
                     if (Directory.Exists(cacheDir))
                     {
@@ -76,7 +76,7 @@ namespace CodeRewriter
                     }
                 }
 
-                // 2) Fallback: project-root-relative (Asset Database style)
+                // Fallback: project-root-relative (Asset Database style)
                 return Path.GetFullPath(Path.Combine(ProjectRoot, path));
             }
 

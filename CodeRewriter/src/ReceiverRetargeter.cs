@@ -28,7 +28,7 @@ namespace CodeRewriter
             _declaringType = declaringType ?? throw new ArgumentNullException(nameof(declaringType));
             // Stored parenthesized and trivia-free, so every later clone binds as one operand,
             // e.g. "a + b" becomes "(a + b).Count".
-            _receiver = ParenthesizeIfNeededLocal((receiver ?? throw new ArgumentNullException(nameof(receiver))).WithoutTrivia());
+            _receiver = ParenthesizeIfNeeded((receiver ?? throw new ArgumentNullException(nameof(receiver))).WithoutTrivia());
         }
 
         // ---- Public entry point ----------------------------------------------
@@ -93,15 +93,13 @@ namespace CodeRewriter
                 return base.VisitIdentifierName(node);
 
             // Otherwise, convert implicit instance member: E.g. `Count` -> `(receiver).Count`
-            var member = SyntaxFactory.MemberAccessExpression(
-                SyntaxKind.SimpleMemberAccessExpression,
-                CloneReceiver(),
-                (SimpleNameSyntax)node.WithoutTrivia()
-            ).WithTriviaFrom(node);
-
             // The parent member access keeps its unchanged left side, because only the right-hand
             // name is skipped above.
-            return member;
+            return SyntaxFactory.MemberAccessExpression(
+                SyntaxKind.SimpleMemberAccessExpression,
+                CloneReceiver(),
+                node.WithoutTrivia()
+            ).WithTriviaFrom(node);
         }
 
         // A generic member such as `Get<T>()` gets its receiver like a plain identifier does.
@@ -145,7 +143,7 @@ namespace CodeRewriter
             return SyntaxFactory.ParseExpression(_receiver.WithoutTrivia().ToString());
         }
 
-        private static ExpressionSyntax ParenthesizeIfNeededLocal(ExpressionSyntax expr)
+        private static ExpressionSyntax ParenthesizeIfNeeded(ExpressionSyntax expr)
         {
             switch (expr)
             {

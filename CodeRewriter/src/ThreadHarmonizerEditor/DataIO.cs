@@ -148,7 +148,7 @@ namespace ThreadHarmonizerEditor
             if (!readSuccessful) { RebuildUnityJSON(); return; }
             // This merges every currently supported type and member into the loaded data and keeps
             // the saved flags. New entries default to enabled. Nothing is written to disk here.
-            AugmentUnityDataWithParticleSystemModuleStructs();
+            AugmentUnityDataWithSupportedTypes();
             SortUnityData(); AnalyzeUnityData();
         }
 
@@ -158,9 +158,8 @@ namespace ThreadHarmonizerEditor
 
             foreach (var data in unityData)
             {
-                var d = data;
-                d.Functions = d.Functions.OrderBy(x => x.name, StringComparer.OrdinalIgnoreCase).ToList();
-                d.Properties = d.Properties.OrderBy(x => x.name, StringComparer.OrdinalIgnoreCase).ToList();
+                data.Functions = data.Functions.OrderBy(x => x.name, StringComparer.OrdinalIgnoreCase).ToList();
+                data.Properties = data.Properties.OrderBy(x => x.name, StringComparer.OrdinalIgnoreCase).ToList();
             }
         }
 
@@ -168,7 +167,7 @@ namespace ThreadHarmonizerEditor
         {
             plainProjectData = new List<ProjectScriptItem>();
 
-            bool readSuccessful = ReadProjectJson();
+            ReadProjectJson();
             // The project list is always rebuilt from the scan, whether or not the read succeeded.
             // The read only supplies the earlier enabled flags that the rebuild carries over by
             // script name.
@@ -259,7 +258,7 @@ namespace ThreadHarmonizerEditor
                     unityClasses[typeName] = classData;
                 }
 
-                var existingClassData = existingByName.TryGetValue(typeName, out var ec) ? ec : null;
+                existingByName.TryGetValue(typeName, out var existingClassData);
                 var existingFunctions = existingClassData?.Functions;
                 var existingProperties = existingClassData?.Properties;
 
@@ -296,7 +295,7 @@ namespace ThreadHarmonizerEditor
             }
         }
 
-        private static void AugmentUnityDataWithParticleSystemModuleStructs()
+        private static void AugmentUnityDataWithSupportedTypes()
         {
             if (unityData == null)
                 unityData = new List<UnityClassData>();
@@ -358,8 +357,8 @@ namespace ThreadHarmonizerEditor
         private static IEnumerable<Assembly> GetUnityAssemblies()
         {
             // Only non-dynamic assemblies are considered, and their names must start with one of
-            // Helper.unityAssemblyNames. Dynamic assemblies throw on some reflection calls.
-            return AppDomain.CurrentDomain.GetAssemblies().Where(a => a != null && !a.IsDynamic && !string.IsNullOrWhiteSpace(a.GetName().Name) && Helper.unityAssemblyNames.Any(prefix => a.GetName().Name.StartsWith(prefix, StringComparison.Ordinal)));
+            // Helper.unityAssemblyNamePrefixes. Dynamic assemblies throw on some reflection calls.
+            return AppDomain.CurrentDomain.GetAssemblies().Where(a => a != null && !a.IsDynamic && !string.IsNullOrWhiteSpace(a.GetName().Name) && Helper.unityAssemblyNamePrefixes.Any(prefix => a.GetName().Name.StartsWith(prefix, StringComparison.Ordinal)));
         }
 
         private static IEnumerable<Type> GetLoadableTypes(Assembly assembly)
@@ -521,7 +520,7 @@ namespace ThreadHarmonizerEditor
         private static List<ProjectScriptItem> FindProjectScriptEntries()
         {
             var infos = new List<ScriptInfo>();
-            var scriptGuids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var scriptPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             foreach (var scriptGuid in AssetDatabase.FindAssets("t:MonoScript"))
             {
@@ -529,9 +528,9 @@ namespace ThreadHarmonizerEditor
                 if (string.IsNullOrEmpty(scriptPath)) continue;
                 if (!scriptPath.EndsWith(".cs", StringComparison.OrdinalIgnoreCase)) continue;
                 if (!scriptPath.StartsWith("Assets/", StringComparison.OrdinalIgnoreCase)) continue;
-                // The set is keyed by path even though it is named for GUIDs. Paths are compared
-                // case-insensitively, so the same file reached twice is counted once.
-                if (!scriptGuids.Add(scriptPath)) continue;
+                // Paths are compared case-insensitively, so the same file reached twice is counted
+                // once.
+                if (!scriptPaths.Add(scriptPath)) continue;
 
                 var script = AssetDatabase.LoadAssetAtPath<MonoScript>(scriptPath);
                 if (script == null) continue;
@@ -565,14 +564,14 @@ namespace ThreadHarmonizerEditor
             }
 
             // Build a rename-safe index by the actual class name found in script text.
-            var byParsedClassName = new Dictionary<string, ScriptInfo>(StringComparer.Ordinal);
+            var byFullName = new Dictionary<string, ScriptInfo>(StringComparer.Ordinal);
             var bySimpleName = new Dictionary<string, List<ScriptInfo>>(StringComparer.Ordinal);
 
             foreach (var info in infos)
             {
                 var fullName = GetBestClassFullName(info);
                 if (!string.IsNullOrWhiteSpace(fullName))
-                    AddPreferred(byParsedClassName, fullName, info);
+                    AddPreferred(byFullName, fullName, info);
 
                 var simpleName = GetBestClassName(info);
                 if (!string.IsNullOrWhiteSpace(simpleName))
@@ -604,7 +603,7 @@ namespace ThreadHarmonizerEditor
                 if (info.ResolvedType != null && info.IsObsoleteResolved) continue;
                 if (info.ResolvedType == null && info.IsObsoleteTextHint) continue;
 
-                if (!InheritsFromMonoBehaviourAnyGeneration(info, byParsedClassName, uniqueBySimpleName)) continue;
+                if (!InheritsFromMonoBehaviourAnyGeneration(info, byFullName, uniqueBySimpleName)) continue;
 
                 // Entries are named after the file, not the class. Renamed classes are still
                 // matched against saved data by file name.
